@@ -858,6 +858,36 @@ namespace ProjectMomentum.Client
         }
     }
 
+    public sealed class GameResultResult : ApiResult
+    {
+        public ReplaySummaryDto Summary { get; private set; }
+
+        public static GameResultResult Ok(ReplaySummaryDto summary)
+        {
+            return new GameResultResult { Success = true, Body = string.Empty, ErrorMessage = string.Empty, Summary = summary };
+        }
+
+        public new static GameResultResult Fail(string errorMessage)
+        {
+            return new GameResultResult { Success = false, Body = string.Empty, ErrorMessage = errorMessage };
+        }
+    }
+
+    public sealed class ReplayPayloadResult : ApiResult
+    {
+        public ReplayPayloadDto Payload { get; private set; }
+
+        public static ReplayPayloadResult Ok(ReplayPayloadDto payload)
+        {
+            return new ReplayPayloadResult { Success = true, Body = string.Empty, ErrorMessage = string.Empty, Payload = payload };
+        }
+
+        public new static ReplayPayloadResult Fail(string errorMessage)
+        {
+            return new ReplayPayloadResult { Success = false, Body = string.Empty, ErrorMessage = errorMessage };
+        }
+    }
+
     /// <summary>
     /// Result of reading replay files on the device rather than from the server. Replays is never
     /// null from either factory, so callers can loop over it directly.

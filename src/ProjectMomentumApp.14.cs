@@ -29,7 +29,7 @@ namespace ProjectMomentum.Client
         private static readonly Color GothicMutedText = new Color32(194, 184, 166, 255);
         // A non-square battle tile maps to an approximately 2.13:1 mesh after perspective.
         // This staggered lattice keeps every rendered diamond edge close to 45 degrees.
-        private static readonly (int column, int verticalUnits)[] BattleCellCoordinates =
+        private static readonly (int x, int y)[] BattleCellCoordinates =
         {
             (0, 0),
             (3, -1), (3, 1),

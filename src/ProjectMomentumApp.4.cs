@@ -699,7 +699,7 @@ namespace ProjectMomentum.Client
                         // leftover time forward. For example, with a 500 ms delay and an
                         // accumulator of 620 ms, the next frame starts from 120 ms.
                         replayCinematicAccumulatorMs -= frameDelay;
-                        ApplyReplayFrameAtIndex(replayFrameIndex + 1, animate: true);
+                        ApplyReplayFrameAtIndex(replayFrameIndex + 1, synchronizeClock: true);
                     }
                 }
                 else
@@ -713,7 +713,7 @@ namespace ProjectMomentum.Client
                     // animation, so a large time step or a high speed catches up in one update
                     // instead of lagging behind.
                     while (replayFrameIndex < currentReplay.frames.Length - 1 && currentReplay.frames[replayFrameIndex + 1].offsetMs <= replayPlaybackClockMs)
-                        ApplyReplayFrameAtIndex(replayFrameIndex + 1, animate: false);
+                        ApplyReplayFrameAtIndex(replayFrameIndex + 1, synchronizeClock: false);
                 }
                 UpdateReplayHud();
                 yield return null;

@@ -450,7 +450,7 @@ namespace ProjectMomentum.Client
         /// <summary>
         /// The placement is the same for every unit type; unitType is not used.
         /// </summary>
-        private static (Vector2 iconSize, Vector2 iconOffset) GetSpellbookIconPlacement(string unitType)
+        private static (Vector2 size, Vector2 offset) GetSpellbookIconPlacement(string unitType)
         {
             return (new Vector2(104f, 100f), new Vector2(0f, 4f));
         }

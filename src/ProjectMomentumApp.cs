@@ -24,10 +24,6 @@ namespace ProjectMomentum.Client
         private const string BrainRotBuffCode = "brain_rot";
         private const string CorpseOfferingHook = "consume_corpse_on_summon";
         /// <summary>
-        /// Unit capacity added per book level.
-        /// </summary>
-        private const int BookLevelUnitCapacity = 20;
-        /// <summary>
         /// Seconds per unit sprite frame, about 12 frames per second.
         /// </summary>
         private const float UnitAnimationFrameDuration = 0.083333336f;
@@ -35,36 +31,6 @@ namespace ProjectMomentum.Client
         /// Milliseconds each frame is held during cinematic replay playback.
         /// </summary>
         private const float ReplayCinematicFrameDelayMs = 800f;
-        /// <summary>
-        /// Cycled in order by the speed button: 1x, 1.5x, 2x, then 0.5x, then back to 1x. Index 0
-        /// is the starting speed.
-        /// </summary>
-        private static readonly float[] ReplayPlaybackSpeeds = { 1f, 1.5f, 2f, 0.5f };
-        private static readonly Color GothicBlack = new Color(0.025f, 0.020f, 0.023f, 1f);
-        private static readonly Color GothicPanel = new Color(0.12f, 0.095f, 0.105f, 0.96f);
-        private static readonly Color GothicPanelInset = new Color(0.075f, 0.062f, 0.070f, 0.98f);
-        private static readonly Color GothicIron = new Color(0.28f, 0.27f, 0.28f, 1f);
-        private static readonly Color GothicGold = new Color(0.78f, 0.58f, 0.22f, 1f);
-        private static readonly Color GothicIvory = new Color(0.94f, 0.90f, 0.78f, 1f);
-        private static readonly Color GothicInk = new Color(0.015f, 0.012f, 0.014f, 1f);
-        private static readonly Color GothicMutedText = new Color(0.72f, 0.66f, 0.61f, 1f);
-        /// <summary>
-        /// Axial hex (q, r) cells used for battle grid layout. The order of entries gives each cell
-        /// its index.
-        /// </summary>
-        private static readonly (int q, int r)[] BattleCellCoordinates =
-        {
-            (0, 0), (-1, 0), (0, 1), (1, -1), (3, 0), (4, -1), (3, 1), (2, -2), (3, -2), (2, -3), (3, -3), (4, -3)
-        };
-        /// <summary>
-        /// Three slots on the left (x -286) and three on the right (x 286), each 110 units apart
-        /// vertically.
-        /// </summary>
-        private static readonly Vector2[] SpellbookSlotAnchors =
-        {
-            new Vector2(-286f, 22f), new Vector2(-286f, -88f), new Vector2(-286f, -198f),
-            new Vector2(286f, 22f), new Vector2(286f, -88f), new Vector2(286f, -198f)
-        };
 
         private ApiClient apiClient;
         private ProjectMomentumSceneRouter sceneRouter;
@@ -195,53 +161,6 @@ namespace ProjectMomentum.Client
         private Sprite[,] skeletonArcherFrames;
         private Sprite[,] necromancerFrames;
         private Sprite[,] mummyFrames;
-        /// <summary>
-        /// Maps each animation to its row in a sprite sheet. Sheets differ in row order, so each
-        /// unit family has its own table. An animation missing from a table has no row in that
-        /// sheet.
-        /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<UnitAnimation, int> CompactUnitAnimationRows =
-            new System.Collections.Generic.Dictionary<UnitAnimation, int>
-            {
-                { UnitAnimation.Idle, 0 }, { UnitAnimation.Run, 1 }, { UnitAnimation.Attack, 2 },
-                { UnitAnimation.Hurt, 3 }, { UnitAnimation.Death, 4 }
-            };
-        private static readonly System.Collections.Generic.Dictionary<UnitAnimation, int> SoldierAnimationRows =
-            new System.Collections.Generic.Dictionary<UnitAnimation, int>
-            {
-                { UnitAnimation.Idle, 0 }, { UnitAnimation.Run, 1 }, { UnitAnimation.Attack, 2 },
-                { UnitAnimation.Attack2, 3 }, { UnitAnimation.Attack3, 4 }, { UnitAnimation.Guard, 5 },
-                { UnitAnimation.Hurt, 6 }, { UnitAnimation.Death, 7 }
-            };
-        private static readonly System.Collections.Generic.Dictionary<UnitAnimation, int> MageAnimationRows =
-            new System.Collections.Generic.Dictionary<UnitAnimation, int>
-            {
-                { UnitAnimation.Idle, 0 }, { UnitAnimation.Idle2, 1 }, { UnitAnimation.Run, 2 },
-                { UnitAnimation.Attack, 3 }, { UnitAnimation.Attack2, 4 }, { UnitAnimation.Heal, 5 },
-                { UnitAnimation.Guard, 6 }, { UnitAnimation.Hurt, 7 }, { UnitAnimation.Death, 8 }
-            };
-        private static readonly System.Collections.Generic.Dictionary<UnitAnimation, int> PriestAnimationRows =
-            new System.Collections.Generic.Dictionary<UnitAnimation, int>
-            {
-                { UnitAnimation.Idle, 0 }, { UnitAnimation.Idle2, 1 }, { UnitAnimation.Run, 2 },
-                { UnitAnimation.Spell, 3 }, { UnitAnimation.Attack, 4 }, { UnitAnimation.Heal, 5 },
-                { UnitAnimation.Hurt, 6 }, { UnitAnimation.Death, 7 }
-            };
-        private static readonly System.Collections.Generic.Dictionary<UnitAnimation, int> SaintessAnimationRows =
-            new System.Collections.Generic.Dictionary<UnitAnimation, int>
-            {
-                { UnitAnimation.Idle, 0 }, { UnitAnimation.Idle2, 1 }, { UnitAnimation.Run, 2 },
-                { UnitAnimation.Attack, 3 }, { UnitAnimation.Attack2, 4 }, { UnitAnimation.Heal, 5 },
-                { UnitAnimation.Hurt, 6 }, { UnitAnimation.Death, 7 }
-            };
-        private static readonly System.Collections.Generic.Dictionary<UnitAnimation, int> ArmoredSoldierAnimationRows =
-            new System.Collections.Generic.Dictionary<UnitAnimation, int>
-            {
-                { UnitAnimation.Idle, 0 }, { UnitAnimation.Run, 1 }, { UnitAnimation.Attack, 2 },
-                { UnitAnimation.Attack2, 3 }, { UnitAnimation.Attack3, 4 }, { UnitAnimation.Guard, 5 },
-                { UnitAnimation.Hurt, 6 }, { UnitAnimation.Death, 7 }, { UnitAnimation.Heal, 8 },
-                { UnitAnimation.SpellRow10, 9 }, { UnitAnimation.Teleport, 10 }, { UnitAnimation.Idle2, 11 }
-            };
         private HexBattleGrid leftBattleGrid;
         private HexBattleGrid rightBattleGrid;
         private Text queueText;

@@ -1,0 +1,145 @@
+// Stand-in for the Unity engine: the input module's part. It raycasts the UI at a screen point
+// and delivers pointer enter/exit/move/down/up/click/drag to the handlers of the object under
+// the pointer, as the EventSystem does. The host calls it; it runs at the start of a frame.
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+
+namespace UnityEngine.EventSystems
+{
+    public static class PointerInput
+    {
+        private static readonly List<GameObject> hovered = new List<GameObject>();
+        private static GameObject pressed, clickTarget, dragTarget;
+        private static Vector2 pressPosition;
+
+        internal static void Reset()
+        {
+            hovered.Clear();
+            pressed = clickTarget = dragTarget = null;
+        }
+
+        /// <summary>The topmost raycast target under the screen point, or null.</summary>
+        public static GameObject Raycast(Vector2 screenPoint)
+        {
+            GameObject best = null;
+            (int order, int index) bestKey = (int.MinValue, int.MinValue);
+            int index = 0;
+            foreach (var go in World.AllGameObjects())
+            {
+                index++;
+                if (!go.activeInHierarchy) continue;
+                var graphic = go.GetComponent<Graphic>();
+                if (graphic == null || !graphic.enabled || !graphic.raycastTarget) continue;
+                if (!Hit((RectTransform)go.transform, screenPoint)) continue;
+                var canvas = go.GetComponentInParent<Canvas>();
+                if (canvas == null || !canvas.enabled) continue;
+                var raycaster = canvas.rootCanvas.GetComponent<GraphicRaycaster>();
+                if (raycaster != null && !raycaster.enabled) continue;
+                if (!InsideMasks(go, screenPoint)) continue;
+                var key = (SortingOrder(go), index);
+                if (key.CompareTo(bestKey) > 0) { bestKey = key; best = go; }
+            }
+            return best;
+        }
+
+        private static bool Hit(RectTransform rect, Vector2 screenPoint) => RectTransformUtility.RectangleContainsScreenPoint(rect, screenPoint);
+
+        private static bool InsideMasks(GameObject go, Vector2 screenPoint)
+        {
+            for (var t = go.transform.parent; t != null; t = t.parent)
+            {
+                var mask = (Behaviour)t.gameObject.GetComponent<RectMask2D>() ?? t.gameObject.GetComponent<Mask>();
+                if (mask != null && mask.enabled && !Hit((RectTransform)t, screenPoint)) return false;
+            }
+            return true;
+        }
+
+        private static int SortingOrder(GameObject go)
+        {
+            for (var t = go.transform; t != null; t = t.parent)
+            {
+                var canvas = t.gameObject.GetComponent<Canvas>();
+                if (canvas != null && (canvas.overrideSorting || canvas.isRootCanvas)) return canvas.sortingOrder;
+            }
+            return 0;
+        }
+
+        /// <summary>The screen point at the centre of an object's rect, moved by an offset in its local units.</summary>
+        public static Vector2 ScreenPointOf(GameObject target, Vector2 localOffset)
+        {
+            var rect = (RectTransform)target.transform;
+            return rect.TransformPoint(rect.rect.center + localOffset);
+        }
+
+        private static T Handler<T>(GameObject start) where T : class
+        {
+            for (var t = start != null ? start.transform : null; t != null; t = t.parent)
+                foreach (var c in t.gameObject.components)
+                    if (c is T handler && c is Behaviour b && b.isActiveAndEnabled) return handler;
+            return null;
+        }
+
+        private static IEnumerable<T> Handlers<T>(GameObject go) where T : class =>
+            go.components.OfType<T>().Where(c => c is Behaviour b && b.isActiveAndEnabled).ToList();
+
+        private static PointerEventData Data(Vector2 position, PointerEventData.InputButton button) => new PointerEventData(EventSystem.current)
+        {
+            position = position,
+            button = button,
+            pointerId = button == PointerEventData.InputButton.Left ? -1 : button == PointerEventData.InputButton.Right ? -2 : -3,
+            pressPosition = pressPosition
+        };
+
+        /// <summary>Moves the pointer: exit and enter where the hovered chain changes, then move.</summary>
+        public static void Move(Vector2 position)
+        {
+            Mouse.current.position = position;
+            var hit = Raycast(position);
+            var chain = new List<GameObject>();
+            for (var t = hit != null ? hit.transform : null; t != null; t = t.parent) chain.Add(t.gameObject);
+            var data = Data(position, PointerEventData.InputButton.Left);
+            data.pointerEnter = hit;
+            foreach (var old in hovered.Where(h => h != null && !chain.Contains(h)).ToList())
+                foreach (var handler in Handlers<IPointerExitHandler>(old)) handler.OnPointerExit(data);
+            foreach (var go in chain.Where(c => !hovered.Contains(c)).Reverse().ToList())
+                foreach (var handler in Handlers<IPointerEnterHandler>(go)) handler.OnPointerEnter(data);
+            hovered.Clear();
+            hovered.AddRange(chain);
+            foreach (var go in chain)
+                foreach (var handler in Handlers<IPointerMoveHandler>(go)) handler.OnPointerMove(data);
+            if (pressed != null && dragTarget != null) Handler<IDragHandler>(dragTarget)?.OnDrag(data);
+        }
+
+        public static void Down(Vector2 position, PointerEventData.InputButton button)
+        {
+            Move(position);
+            pressPosition = position;
+            var hit = Raycast(position);
+            var data = Data(position, button);
+            data.pointerPress = hit;
+            var downHandler = Handler<IPointerDownHandler>(hit);
+            pressed = downHandler is Component c ? c.gameObject : hit;
+            clickTarget = (Handler<IPointerClickHandler>(hit) as Component)?.gameObject;
+            dragTarget = (Handler<IDragHandler>(hit) as Component)?.gameObject;
+            if (EventSystem.current != null)
+            {
+                var selectable = hit != null ? hit.GetComponentInParent<Selectable>() : null;
+                EventSystem.current.SetSelectedGameObject(selectable != null ? selectable.gameObject : null);
+            }
+            downHandler?.OnPointerDown(data);
+        }
+
+        public static void Up(Vector2 position, PointerEventData.InputButton button)
+        {
+            Move(position);
+            var data = Data(position, button);
+            var hit = Raycast(position);
+            if (pressed != null) Handler<IPointerUpHandler>(pressed)?.OnPointerUp(data);
+            var target = (Handler<IPointerClickHandler>(hit) as Component)?.gameObject;
+            if (target != null && target == clickTarget) Handler<IPointerClickHandler>(target).OnPointerClick(data);
+            pressed = clickTarget = dragTarget = null;
+        }
+    }
+}
