@@ -9,6 +9,8 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using ProjectMomentum.Client;
 
@@ -63,6 +65,7 @@ namespace ProjectMomentum.GameServer
 
             var builder = WebApplication.CreateBuilder(args);
             builder.Logging.ClearProviders();
+            builder.Services.Configure<HostOptions>(options => options.ShutdownTimeout = TimeSpan.FromSeconds(1));
             var app = builder.Build();
             app.MapGet("/api/version", () => Send(new ServerVersionResponse { version = "0.1.0-standin", channel = "dev", protocolVersion = 2, minimumClientProtocolVersion = 2 }));
             app.MapGet("/api/health", () => Send(new HealthResponse { status = "ok", release = "0.1.0-standin" }));

@@ -303,7 +303,7 @@ namespace UnityEngine
 
         public static void Reset()
         {
-            foreach (var root in roots.ToList()) DestroyNow(root.gameObject, false);
+            foreach (var root in roots.ToList()) DestroyNow(root.gameObject);
             roots.Clear();
             coroutines.Clear();
             pendingDestroy.Clear();
