@@ -73,12 +73,19 @@ namespace UnityEngine.EventSystems
             return rect.TransformPoint(rect.rect.center + localOffset);
         }
 
-        private static T Handler<T>(GameObject start) where T : class
+        /// <summary>The nearest object, from start upwards, with an enabled handler of the kind.</summary>
+        private static GameObject Target<T>(GameObject start) where T : class
         {
             for (var t = start != null ? start.transform : null; t != null; t = t.parent)
-                foreach (var c in t.gameObject.components)
-                    if (c is T handler && c is Behaviour b && b.isActiveAndEnabled) return handler;
+                if (Handlers<T>(t.gameObject).Any()) return t.gameObject;
             return null;
+        }
+
+        /// <summary>Runs the event on every handler of the kind on that object, as ExecuteEvents does.</summary>
+        private static void Execute<T>(GameObject target, System.Action<T> call) where T : class
+        {
+            if (target == null) return;
+            foreach (var handler in Handlers<T>(target)) call(handler);
         }
 
         private static IEnumerable<T> Handlers<T>(GameObject go) where T : class =>
@@ -109,7 +116,7 @@ namespace UnityEngine.EventSystems
             hovered.AddRange(chain);
             foreach (var go in chain)
                 foreach (var handler in Handlers<IPointerMoveHandler>(go)) handler.OnPointerMove(data);
-            if (pressed != null && dragTarget != null) Handler<IDragHandler>(dragTarget)?.OnDrag(data);
+            if (pressed != null && dragTarget != null) Execute<IDragHandler>(dragTarget, h => h.OnDrag(data));
         }
 
         public static void Down(Vector2 position, PointerEventData.InputButton button)
@@ -119,16 +126,16 @@ namespace UnityEngine.EventSystems
             var hit = Raycast(position);
             var data = Data(position, button);
             data.pointerPress = hit;
-            var downHandler = Handler<IPointerDownHandler>(hit);
-            pressed = downHandler is Component c ? c.gameObject : hit;
-            clickTarget = (Handler<IPointerClickHandler>(hit) as Component)?.gameObject;
-            dragTarget = (Handler<IDragHandler>(hit) as Component)?.gameObject;
+            var downTarget = Target<IPointerDownHandler>(hit);
+            pressed = downTarget != null ? downTarget : hit;
+            clickTarget = Target<IPointerClickHandler>(hit);
+            dragTarget = Target<IDragHandler>(hit);
             if (EventSystem.current != null)
             {
                 var selectable = hit != null ? hit.GetComponentInParent<Selectable>() : null;
                 EventSystem.current.SetSelectedGameObject(selectable != null ? selectable.gameObject : null);
             }
-            downHandler?.OnPointerDown(data);
+            Execute<IPointerDownHandler>(downTarget, h => h.OnPointerDown(data));
         }
 
         public static void Up(Vector2 position, PointerEventData.InputButton button)
@@ -136,9 +143,9 @@ namespace UnityEngine.EventSystems
             Move(position);
             var data = Data(position, button);
             var hit = Raycast(position);
-            if (pressed != null) Handler<IPointerUpHandler>(pressed)?.OnPointerUp(data);
-            var target = (Handler<IPointerClickHandler>(hit) as Component)?.gameObject;
-            if (target != null && target == clickTarget) Handler<IPointerClickHandler>(target).OnPointerClick(data);
+            if (pressed != null) Execute<IPointerUpHandler>(Target<IPointerUpHandler>(pressed), h => h.OnPointerUp(data));
+            var target = Target<IPointerClickHandler>(hit);
+            if (target != null && target == clickTarget) Execute<IPointerClickHandler>(target, h => h.OnPointerClick(data));
             pressed = clickTarget = dragTarget = null;
         }
     }

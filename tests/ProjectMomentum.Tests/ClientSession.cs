@@ -84,7 +84,7 @@ namespace ProjectMomentum.Tests
     {
         public static Runner Create() => new GameObject("Test Runner").AddComponent<Runner>();
 
-        public void Run(IEnumerator routine, Func<bool> done, float timeoutSeconds = 10f)
+        public void Run(IEnumerator routine, Func<bool> done, float timeoutSeconds = 10f, bool mustFinish = true)
         {
             StartCoroutine(routine);
             var deadline = DateTime.UtcNow.AddSeconds(timeoutSeconds);
@@ -93,7 +93,7 @@ namespace ProjectMomentum.Tests
                 World.Tick(Driver.FrameSeconds);
                 System.Threading.Thread.Sleep(2);
             }
-            Assert.True(done(), "The call did not complete.");
+            if (mustFinish) Assert.True(done(), "The call did not complete.");
         }
     }
 }
