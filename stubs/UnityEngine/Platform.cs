@@ -119,9 +119,8 @@ namespace UnityEngine
 
         private static void Write(string prefix, object message)
         {
-            var line = prefix + message;
-            lock (Lines) Lines.Add(line);
-            if (Echo) Console.Error.WriteLine("[log] " + line);
+            lock (Lines) Lines.Add(message?.ToString());
+            if (Echo) Console.Error.WriteLine("[log] " + prefix + message);
         }
     }
 
