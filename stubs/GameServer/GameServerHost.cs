@@ -88,7 +88,8 @@ namespace ProjectMomentum.GameServer
             return app;
         }
 
-        private static IResult Send(object value, int status = 200) => Results.Json(value, Json, statusCode: status);
+        private static IResult Send(object value, int status = 200) =>
+            value is RawJson raw ? Results.Text(raw.Text, "application/json") : Results.Json(value, Json, statusCode: status);
 
         private static Exception Fail(int status, string message) => new ServerException(status, message);
 
