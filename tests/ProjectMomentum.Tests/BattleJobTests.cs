@@ -1,5 +1,6 @@
 using System.Linq;
 using ProjectMomentum.Client;
+using UnityEngine;
 using Xunit;
 
 namespace ProjectMomentum.Tests
@@ -72,6 +73,73 @@ namespace ProjectMomentum.Tests
             WaitForLog("Soldier used Attack on Mage (");
             Assert.Matches(@"Soldier used Attack on Mage \(\d+ damage\)\.", string.Join("\n", Player.Items().Select(i => i.Label)));
             Assert.Empty(UnityEngine.World.Errors);
+        }
+    
+        [Fact]
+        public void TheSpellbookUpgradesTheBookForAether()
+        {
+            SummonSoldierAgainstMage();
+            Player.Press("space");
+            Assert.True(Player.WaitForText("Enemy turn"));
+            Assert.True(BobCall<ApiResult>(done => Bob.BattleAction("skip", done)).Success);
+            Assert.True(Player.WaitForText("Your turn"));
+
+            Player.Press("f");
+
+            Assert.True(Player.WaitForText("Book upgraded to level 2."));
+            WaitForLog("alice's book opened level 2.");
+        }
+
+        [Fact]
+        public void HoveringACellShowsTheUnitsStats()
+        {
+            SummonSoldierAgainstMage();
+            var grid = Grid(true);
+
+            Player.Point(grid.gameObject, grid.GetCellCenter(1) - grid.rectTransform.rect.center);
+
+            Assert.True(Player.HasText("Health: 30/30"));
+        }
+
+        [Fact]
+        public void TheOpponentQuittingShowsVictoryWithStatisticsFromTheReplay()
+        {
+            SummonSoldierAgainstMage();
+            Player.Press("a");
+            ClickCell(true, 1);
+            WaitForLog("Soldier used Attack on Mage (");
+            Assert.True(BobCall<ApiResult>(Bob.QuitBattle).Success);
+
+            Assert.True(Player.WaitForText("VICTORY"));
+            Assert.True(Player.WaitForText("POSTCOMBAT STATISTICS"));
+            Assert.NotNull(Player.Object("Unit Type soldier"));
+            Assert.NotNull(Player.Object("Unit Type mage"));
+            Player.Click("OK");
+            Assert.True(Player.WaitForText("Room - alice"));
+        }
+
+        [Fact]
+        public void QuittingGivesTheOpponentTheWinAndReturnsToTheRoom()
+        {
+            StartBattleWithOpenBooks();
+
+            Player.Click("Quit");
+
+            Assert.True(Player.WaitForText("Room - alice"));
+            Assert.True(Player.WaitUntil(() => BobEvents.Any(e => e.type == "battle_ended" && e.winnerId == BobId)));
+        }
+
+        [Fact]
+        public void LoggingInAgainDuringABattleReconnectsToIt()
+        {
+            StartBattleWithOpenBooks();
+            Player.Detach();
+            World.Reset();
+
+            Player = ProjectMomentum.Player.Driver.Boot();
+            LogIn("alice", "secret1");
+
+            Assert.True(Player.WaitForText("Reconnected to battle."));
         }
     }
 }
