@@ -148,7 +148,7 @@ namespace ProjectMomentum.Player
         private ScreenItem Require(string what, string kind = null) =>
             Find(what, kind) ?? throw new ArgumentException($"Nothing on screen matches '{what}'.");
 
-        /// <summary>A left click on a button, toggle or field, delivered to that object.</summary>
+        /// <summary>A click on a button, toggle or field, delivered to that object as the named target.</summary>
         public void Click(string what)
         {
             var item = Require(what);
@@ -158,21 +158,21 @@ namespace ProjectMomentum.Player
         public void ClickObject(GameObject target, PointerEventData.InputButton button)
         {
             var point = PointerInput.ScreenPointOf(target, Vector2.zero);
-            PointerDown(point, button);
-            PointerUp(point, button);
+            PointerDown(point, button, target);
+            PointerUp(point, button, target);
         }
 
-        private void PointerDown(Vector2 point, PointerEventData.InputButton button)
+        private void PointerDown(Vector2 point, PointerEventData.InputButton button, GameObject target = null)
         {
             InputState.Queue(button == PointerEventData.InputButton.Right ? Mouse.current.rightButton : Mouse.current.leftButton, true);
-            Queue(() => PointerInput.Down(point, button));
+            Queue(() => PointerInput.Down(point, button, target));
             Frames(1);
         }
 
-        private void PointerUp(Vector2 point, PointerEventData.InputButton button)
+        private void PointerUp(Vector2 point, PointerEventData.InputButton button, GameObject target = null)
         {
             InputState.Queue(button == PointerEventData.InputButton.Right ? Mouse.current.rightButton : Mouse.current.leftButton, false);
-            Queue(() => PointerInput.Up(point, button));
+            Queue(() => PointerInput.Up(point, button, target));
             Frames(1);
         }
 

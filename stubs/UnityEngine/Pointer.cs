@@ -119,11 +119,12 @@ namespace UnityEngine.EventSystems
             if (pressed != null && dragTarget != null) Execute<IDragHandler>(dragTarget, h => h.OnDrag(data));
         }
 
-        public static void Down(Vector2 position, PointerEventData.InputButton button)
+        /// <summary>Presses at the point; a named target takes the press whatever lies above it.</summary>
+        public static void Down(Vector2 position, PointerEventData.InputButton button, GameObject target = null)
         {
             Move(position);
             pressPosition = position;
-            var hit = Raycast(position);
+            var hit = target ?? Raycast(position);
             var data = Data(position, button);
             data.pointerPress = hit;
             var downTarget = Target<IPointerDownHandler>(hit);
@@ -138,14 +139,14 @@ namespace UnityEngine.EventSystems
             Execute<IPointerDownHandler>(downTarget, h => h.OnPointerDown(data));
         }
 
-        public static void Up(Vector2 position, PointerEventData.InputButton button)
+        public static void Up(Vector2 position, PointerEventData.InputButton button, GameObject target = null)
         {
             Move(position);
             var data = Data(position, button);
-            var hit = Raycast(position);
+            var hit = target ?? Raycast(position);
             if (pressed != null) Execute<IPointerUpHandler>(Target<IPointerUpHandler>(pressed), h => h.OnPointerUp(data));
-            var target = Target<IPointerClickHandler>(hit);
-            if (target != null && target == clickTarget) Execute<IPointerClickHandler>(target, h => h.OnPointerClick(data));
+            var clicked = Target<IPointerClickHandler>(hit);
+            if (clicked != null && clicked == clickTarget) Execute<IPointerClickHandler>(clicked, h => h.OnPointerClick(data));
             pressed = clickTarget = dragTarget = null;
         }
     }
