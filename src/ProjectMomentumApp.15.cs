@@ -414,7 +414,8 @@ namespace ProjectMomentum.Client
             }
 
             const float rowHeight = 30f;
-            constructorDropdownList = CreatePanel("Unit Dropdown", UiRoot, GothicPanel);
+            // The list lives in the constructor content, so a rebuild of the content takes it along.
+            constructorDropdownList = CreatePanel("Unit Dropdown", bookConstructorContent != null ? bookConstructorContent : UiRoot, GothicPanel);
             AddGothicFrame(constructorDropdownList, false);
             var listRect = constructorDropdownList.GetComponent<RectTransform>();
             listRect.pivot = new Vector2(0.5f, 1f);
