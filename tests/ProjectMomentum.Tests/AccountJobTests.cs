@@ -134,9 +134,12 @@ namespace ProjectMomentum.Tests
             Player.Click("Continue");
             Player.Click("Log out");
             Assert.True(Player.WaitUntil(() => Player.Find("Login", "button") != null));
-            LobbyResult lobby = null;
-            Runner.Create().Run(bob.GetRoomUsers(result => lobby = result), () => lobby != null);
-            Assert.Equal(1, lobby.Lobby.onlinePlayerCount);
+            Assert.True(Player.WaitUntil(() =>
+            {
+                LobbyResult lobby = null;
+                Runner.Create().Run(bob.GetRoomUsers(result => lobby = result), () => lobby != null);
+                return lobby.Lobby.onlinePlayerCount == 1;
+            }));
 
             Player.Click("Exit");
 

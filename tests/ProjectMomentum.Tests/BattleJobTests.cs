@@ -141,5 +141,65 @@ namespace ProjectMomentum.Tests
 
             Assert.True(Player.WaitForText("Reconnected to battle."));
         }
+    
+        private void Summon(int spellSlot, int cell, string log)
+        {
+            Player.Press("q");
+            Player.ClickAt(Player.Object("Spell Slot " + spellSlot), Vector2.zero);
+            ClickCell(false, cell);
+            WaitForLog(log);
+        }
+
+        [Fact]
+        public void HealBlockAndMoveResolveOnTheirTargets()
+        {
+            StartBattleWithOpenBooks();
+            Summon(5, 1, "alice summoned Armored Soldier.");
+            Summon(3, 2, "alice summoned Priestess.");
+            Player.Press("space");
+            BobSpellbookTurn();
+            Assert.True(BobCall<ApiResult>(done => Bob.SummonUnit(1, "mage", 2, done)).Success);
+            Assert.True(BobCall<ApiResult>(done => Bob.BattleAction("skip", done)).Success);
+            Assert.True(Player.WaitUntil(() => BobState.round == 2));
+            var alice = BobEvents.First(e => e.battle != null).battle.player1.id;
+            Assert.True(BobCall<ApiResult>(done => Bob.BattleActionAtCell("magic_missile", alice, 1, done)).Success);
+            WaitForLog("Mage used Magic Missile on Armored Soldier (");
+
+            Player.Press("s");
+            Assert.True(Player.HasText("Select a cell containing a wounded living combatant or an Undead combatant.")
+                || Player.HasText("Holy Light heals the living and harms Undead."));
+            ClickCell(false, 1);
+            WaitForLog("Priestess used Lesser Heal on Armored Soldier (");
+            Player.Press("s");
+            WaitForLog("Armored Soldier used Block.");
+            Player.Press("space");
+            BobSpellbookTurn();
+            Assert.True(BobCall<ApiResult>(done => Bob.BattleAction("skip", done)).Success);
+            Assert.True(Player.WaitUntil(() => BobState.round == 3));
+            Assert.True(BobCall<ApiResult>(done => Bob.BattleAction("skip", done)).Success);
+            Assert.True(Player.WaitForText("Your turn"));
+            Player.Press("space");
+            var armored = BobEvents.First(e => e.unit?.unitType == "armored_soldier").unit.id;
+            Assert.True(Player.WaitUntil(() => BobState.activeUnitId == armored));
+            Player.Wait(0.2f);
+            Player.Press("d");
+            ClickCell(false, 1);
+            Assert.True(Player.HasText("Select a destination cell. A cell containing a living combatant swaps the two positions."));
+            ClickCell(false, 4);
+
+            Assert.True(Player.WaitUntil(() => BobEvents.Any(e => e.updatedUnits.Any(u => u.unitType == "armored_soldier" && u.cellIndex == 4))));
+            Assert.Empty(World.Errors);
+        }
+    
+        [Fact]
+        public void ATurnLeftToRunOutIsPassedOnceTheTimerReachesZero()
+        {
+            StartBattleWithOpenBooks();
+            Assert.True(Player.HasText("Your turn"));
+
+            Assert.True(Player.WaitUntil(() => Player.HasText("Enemy turn"), 70f));
+
+            Assert.Equal(BobId, BobState.activeOwnerId);
+        }
     }
 }
