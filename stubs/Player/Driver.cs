@@ -32,6 +32,7 @@ namespace ProjectMomentum.Player
                 "field" => $"#{Number} field [{Label}] = \"{Value}\"{state}",
                 "toggle" => $"#{Number} toggle [{Label}] {(Value == "on" ? "[x]" : "[ ]")}{state}",
                 "button" => $"#{Number} button [{Label}]{state}",
+                "grid" => $"#{Number} grid [{Label}] {(Target.GetComponent<ProjectMomentum.Client.HexBattleGrid>().IsOwnSide ? "yours" : "enemy")} cells {Value}",
                 _ => $"#{Number} {Label}"
             };
         }
@@ -116,6 +117,8 @@ namespace ProjectMomentum.Player
                     items.Add(new ScreenItem { Kind = "toggle", Label = LabelOf(go), Value = toggle.isOn ? "on" : "off", Enabled = toggle.interactable, Target = go });
                 else if (button != null)
                     items.Add(new ScreenItem { Kind = "button", Label = LabelOf(go), Enabled = button.interactable, Target = go });
+                else if (go.GetComponent<ProjectMomentum.Client.HexBattleGrid>() is ProjectMomentum.Client.HexBattleGrid grid)
+                    items.Add(new ScreenItem { Kind = "grid", Label = go.name + "#" + (items.Count(i => i.Kind == "grid" && i.Target.name == go.name) + 1), Value = CellOffsets(grid), Enabled = true, Target = go });
                 else
                 {
                     var text = go.GetComponent<Text>();
@@ -127,6 +130,10 @@ namespace ProjectMomentum.Player
             for (int i = 0; i < items.Count; i++) items[i].Number = i + 1;
             return items;
         }
+
+        /// <summary>Where each cell lies, from the grid's centre, for clickat and point.</summary>
+        private static string CellOffsets(ProjectMomentum.Client.HexBattleGrid grid) => string.Join("  ", Enumerable.Range(0, grid.CellCount)
+            .Select(i => grid.GetCellCenter(i) - grid.rectTransform.rect.center).Select((p, i) => $"{i}:({p.x:0} {p.y:0})"));
 
         private static string LabelOf(GameObject go)
         {
