@@ -374,6 +374,7 @@ namespace ProjectMomentum.Client
                 UnitHoverTarget hover = badge.AddComponent<UnitHoverTarget>();
                 hover.UnitId = unit.id;
                 hover.HoverChanged = HandleQueueIconHover;
+                hover.HoldChanged = HandleUnitInfoHold;
                 visibleIndex++;
             }
 

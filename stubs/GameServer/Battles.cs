@@ -326,13 +326,21 @@ namespace ProjectMomentum.GameServer
                     break;
                 case "corpse":
                     if (target == null || target.health > 0 || IsSpellbook(target)) throw Fail(400, "Select a cell containing a corpse.");
+                    if (skill.code == "animate_dead_i")
+                    {
+                        // An enemy corpse costs 50 mana and rises on the first free cell of the caster's side.
+                        if (Template(target.unitType)?.level != 1 || (target.tags ?? Array.Empty<string>()).Contains("undead")) throw Fail(400, "Select a cell containing an uncovered level 1 non-Undead corpse.");
+                        var enemyCorpse = target.ownerId != account.Id;
+                        if (enemyCorpse && resources.mana < 50) throw Fail(409, "Not enough mana. An enemy corpse requires 50.");
+                        var cell = enemyCorpse ? Enumerable.Range(1, 9).FirstOrDefault(c => !battle.Units.Any(u => u.ownerId == account.Id && u.cellIndex == c && u.health > 0)) : target.cellIndex;
+                        if (cell == 0) throw Fail(409, "Your side has no free cell.");
+                        if (enemyCorpse) resources.mana -= 50 - skill.manaCost;
+                        Changed(changed, NewUnit(battle, Template("skeleton"), account.Id, cell));
+                    }
+                    else ChangeHealth(battle, account.Id, skill.healAmount);
                     battle.Units.Remove(target);
                     removed = target.id;
                     targets.Add(target);
-                    if (skill.code == "rest_in_peace") ChangeHealth(battle, account.Id, skill.healAmount);
-                    else if (Template(target.unitType)?.level == 1 && !(target.tags ?? Array.Empty<string>()).Contains("undead"))
-                        Changed(changed, NewUnit(battle, Template("skeleton"), account.Id, target.cellIndex));
-                    else throw Fail(400, "Select a cell containing an uncovered level 1 non-Undead corpse.");
                     break;
                 default:
                     if (target == null || target.health <= 0) throw Fail(400, "That cell is not a valid target.");

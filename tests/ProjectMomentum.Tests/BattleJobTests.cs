@@ -201,5 +201,142 @@ namespace ProjectMomentum.Tests
 
             Assert.Equal(BobId, BobState.activeOwnerId);
         }
+    
+        private string AliceId => BobEvents.First(e => e.battle != null).battle.player1.id;
+
+        private void BobActs(string action, string ownerId = null, int cell = -1) =>
+            Assert.True(BobCall<ApiResult>(done => cell < 0 ? Bob.BattleAction(action, done) : Bob.BattleActionAtCell(action, ownerId, cell, done)).Success);
+
+        [Fact]
+        public void BrainRotAndStunShowTheirEffectsAndTheStunnedUnitLosesItsTurn()
+        {
+            StartBattleWithOpenBooks();
+            Summon(4, 7, "alice summoned Archer.");
+            Summon(1, 8, "alice summoned Soldier.");
+            Player.Press("space");
+            BobSpellbookTurn();
+            Assert.True(BobCall<ApiResult>(done => Bob.SummonUnit(7, "mage", 2, done)).Success);
+            BobActs("skip");
+            Assert.True(Player.WaitForText("Your turn"));
+
+            Player.Press("s");
+            ClickCell(true, 7);
+            WaitForLog("Archer used Brain Rot on Mage (");
+            Assert.NotNull(Player.Object("Brain Rot VFX"));
+            Assert.True(Player.WaitUntil(() => Player.HasText("Your turn")));
+            Player.Wait(0.2f);
+            Player.Press("s");
+            ClickCell(true, 7);
+            WaitForLog("Soldier used Shield Bash on Mage (");
+
+            Assert.NotNull(Player.Object("Stun VFX"));
+            Assert.True(Player.WaitUntil(() => BobState.activeUnitId == BobState.queue[0] && BobState.activeOwnerId == AliceId && BobState.activeUnitId.Contains("spellbook")));
+        }
+
+        [Fact]
+        public void SummonsAndTargetsOutsideTheRulesAreRefusedWithTheirMessages()
+        {
+            StartBattleWithOpenBooks();
+            Summon(1, 1, "alice summoned Soldier.");
+            Summon(1, 2, "alice summoned Soldier.");
+            Summon(1, 3, "alice summoned Soldier.");
+            Player.Press("q");
+            Assert.Throws<System.ArgumentException>(() => Player.Object("Spell Slot 1"));
+            Player.ClickAt(Player.Object("Original Spellbook X Hit Area"), Vector2.zero);
+            Player.Press("space");
+            BobSpellbookTurn();
+            Assert.True(BobCall<ApiResult>(done => Bob.SummonUnit(7, "mage", 2, done)).Success);
+            BobActs("skip");
+            Assert.True(Player.WaitForText("Your turn"));
+
+            Player.Click("Spellbook Button");
+            Player.ClickAt(Player.Object("Spell Slot 2"), Vector2.zero);
+            Assert.True(Player.HasText("Summoning is available only during your spellbook turn."));
+            Player.ClickAt(Player.Object("Original Spellbook X Hit Area"), Vector2.zero);
+            Player.Press("a");
+            ClickCell(false, 2);
+            Assert.True(Player.HasText("Select an enemy cell containing a reachable living target."));
+        }
+
+        [Fact]
+        public void HoldingTheRightButtonOnAQueueBadgeShowsThatUnitUntilReleased()
+        {
+            StartBattleWithOpenBooks();
+
+            Player.Hold(Player.Object("Queue Icon"), Vector2.zero, right: true);
+            Assert.True(Player.HasText("Health: 500/500"));
+            Player.Release(right: true);
+
+            Assert.False(Player.HasText("Health: 500/500"));
+        }
+
+        [Fact]
+        public void TheNecromancerAnimatesAFallenSoldierAsASkeleton()
+        {
+            CreateAccount("alice", "secret1");
+            var alice = new ApiClient("http://localhost:5000");
+            AuthResult login = null;
+            Runner.Create().Run(alice.Login("alice", "secret1", r => login = r), () => login != null);
+            alice.AuthToken = login.Auth.token;
+            var book = new SaveAccountBookRequest { bookTemplateId = 2, slotIndex = 2, customName = "Bones", units = new[]
+            {
+                new AccountBookUnitWriteDto { bookLevel = 1, slotIndex = 1, unitCode = "soldier", quantity = 1 },
+                new AccountBookUnitWriteDto { bookLevel = 1, slotIndex = 2, unitCode = "necromancer", quantity = 1 }
+            } };
+            AccountBookResult saved = null;
+            Runner.Create().Run(alice.SaveBook(book, r => saved = r), () => saved != null);
+            Bob = CreateAccount("bob", "secret1");
+            Bob.OpenEventStream(BobEvents.Add, _ => { });
+            BobCall<ApiResult>(Bob.EnterRoom);
+            BootOnLocalhost();
+            LogIn("alice", "secret1");
+            Assert.True(Player.WaitForText("RELEASE NOTES"));
+            Player.Click("Continue");
+            Player.Click("Fighting room");
+            Assert.True(Player.WaitUntil(() => Player.Find("bob", "button") != null));
+            Player.Click("bob");
+            Player.Click("Attack");
+            Assert.True(Player.WaitForText("Choose a book to open."));
+            Player.Click("Bones");
+            BobCall<BattleBookSelectionResult>(done => Bob.SelectBattleBook(BobCall<BooksResult>(Bob.GetBooks).Books.books[0].id, done));
+            Assert.True(Player.WaitForText("Books opened."));
+            Summon(1, 8, "alice summoned Soldier.");
+            Player.Press("space");
+            BobSpellbookTurn();
+            Assert.True(BobCall<ApiResult>(done => Bob.SummonUnit(8, "soldier", 1, done)).Success);
+            BobActs("skip");
+
+            for (int round = 2; !Player.HasText("Soldier died."); round++)
+            {
+                Assert.True(round < 20);
+                Assert.True(Player.WaitUntil(() => BobState.round == round && BobState.activeUnitId != null));
+                while (BobState.round == round)
+                {
+                    var active = BobState.activeUnitId;
+                    if (BobState.activeOwnerId == BobId)
+                        BobActs(active.Contains("spellbook") ? "skip" : "normal_attack", AliceId, 8);
+                    else if (active.Contains("spellbook") && round == 2)
+                    {
+                        Assert.True(Player.WaitForText("Your turn"));
+                        Summon(2, 1, "alice summoned Necromancer.");
+                        Player.Press("space");
+                    }
+                    else
+                    {
+                        Assert.True(Player.WaitForText("Your turn"));
+                        Player.Press("space");
+                    }
+                    Assert.True(Player.WaitUntil(() => BobState.activeUnitId != active || Player.HasText("Soldier died.")));
+                    if (Player.HasText("Soldier died.")) break;
+                }
+            }
+            Assert.True(Player.WaitUntil(() => BobState.activeUnitId.Contains("-u") && BobState.activeOwnerId == AliceId));
+            Player.Wait(0.2f);
+            Player.Press("s");
+            ClickCell(false, 8);
+
+            WaitForLog("Necromancer animated Soldier as Skeleton.");
+            Assert.Empty(World.Errors);
+        }
     }
 }
