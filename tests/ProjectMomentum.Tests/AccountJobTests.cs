@@ -129,9 +129,7 @@ namespace ProjectMomentum.Tests
             CreateAccount("alice", "secret1");
             var bob = CreateAccount("bob", "secret1");
             BootOnLocalhost();
-            LogIn("alice", "secret1");
-            Assert.True(Player.WaitForText("RELEASE NOTES"));
-            Player.Click("Continue");
+            LogInPastReleaseNotes("alice");
             Player.Click("Log out");
             Assert.True(Player.WaitUntil(() => Player.Find("Login", "button") != null));
             Assert.True(Player.WaitUntil(() =>

@@ -273,33 +273,16 @@ namespace ProjectMomentum.Tests
         [Fact]
         public void TheNecromancerAnimatesAFallenSoldierAsASkeleton()
         {
-            CreateAccount("alice", "secret1");
-            var alice = new ApiClient("http://localhost:5000");
-            AuthResult login = null;
-            Runner.Create().Run(alice.Login("alice", "secret1", r => login = r), () => login != null);
-            alice.AuthToken = login.Auth.token;
             var book = new SaveAccountBookRequest { bookTemplateId = 2, slotIndex = 2, customName = "Bones", units = new[]
             {
                 new AccountBookUnitWriteDto { bookLevel = 1, slotIndex = 1, unitCode = "soldier", quantity = 1 },
                 new AccountBookUnitWriteDto { bookLevel = 1, slotIndex = 2, unitCode = "necromancer", quantity = 1 }
             } };
-            AccountBookResult saved = null;
-            Runner.Create().Run(alice.SaveBook(book, r => saved = r), () => saved != null);
-            Bob = CreateAccount("bob", "secret1");
-            Bob.OpenEventStream(BobEvents.Add, _ => { });
-            BobCall<ApiResult>(Bob.EnterRoom);
-            BootOnLocalhost();
-            LogIn("alice", "secret1");
-            Assert.True(Player.WaitForText("RELEASE NOTES"));
-            Player.Click("Continue");
-            Player.Click("Fighting room");
-            Assert.True(Player.WaitUntil(() => Player.Find("bob", "button") != null));
-            Player.Click("bob");
-            Player.Click("Attack");
-            Assert.True(Player.WaitForText("Choose a book to open."));
-            Player.Click("Bones");
-            BobCall<BattleBookSelectionResult>(done => Bob.SelectBattleBook(BobCall<BooksResult>(Bob.GetBooks).Books.books[0].id, done));
-            Assert.True(Player.WaitForText("Books opened."));
+            StartBattleWithOpenBooks(alice =>
+            {
+                AccountBookResult saved = null;
+                Runner.Create().Run(alice.SaveBook(book, r => saved = r), () => saved != null);
+            }, "Bones");
             Summon(1, 8, "alice summoned Soldier.");
             Player.Press("space");
             BobSpellbookTurn();

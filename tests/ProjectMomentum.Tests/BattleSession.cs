@@ -28,22 +28,21 @@ namespace ProjectMomentum.Tests
             ?? BobEvents.LastOrDefault(e => e.battle?.state != null)?.battle.state;
 
         /// <summary>Alice attacks bob from the room; both open their first book.</summary>
-        protected void StartBattleWithOpenBooks()
+        protected void StartBattleWithOpenBooks(Action<ApiClient> prepareAlice = null, string aliceBook = "Tome of Valor")
         {
-            CreateAccount("alice", "secret1");
+            var alice = CreateAccount("alice", "secret1");
+            prepareAlice?.Invoke(alice);
             Bob = CreateAccount("bob", "secret1");
             Bob.OpenEventStream(BobEvents.Add, _ => { });
             BobCall<ApiResult>(Bob.EnterRoom);
             BootOnLocalhost();
-            LogIn("alice", "secret1");
-            Assert.True(Player.WaitForText("RELEASE NOTES"));
-            Player.Click("Continue");
+            LogInPastReleaseNotes("alice");
             Player.Click("Fighting room");
             Assert.True(Player.WaitUntil(() => Player.Find("bob", "button") != null));
             Player.Click("bob");
             Player.Click("Attack");
             Assert.True(Player.WaitForText("Choose a book to open."));
-            Player.Click("Tome of Valor");
+            Player.Click(aliceBook);
             Assert.True(Player.WaitForText("Waiting for opponent..."));
             var books = BobCall<BooksResult>(Bob.GetBooks);
             BobCall<BattleBookSelectionResult>(done => Bob.SelectBattleBook(books.Books.books[0].id, done));

@@ -10,9 +10,7 @@ namespace ProjectMomentum.Tests
         {
             CreateAccount("alice", "secret1");
             BootOnLocalhost();
-            LogIn("alice", "secret1");
-            Assert.True(Player.WaitForText("RELEASE NOTES"));
-            Player.Click("Continue");
+            LogInPastReleaseNotes("alice");
             Player.Click("Book setup");
             Assert.True(Player.WaitUntil(() => Player.Find("Empty slot", "button") != null));
         }

@@ -77,6 +77,14 @@ namespace ProjectMomentum.Tests
             Player.Type("Password", password);
             Player.Click("Login");
         }
+
+        /// <summary>The first login of an account shows the release notes; Continue closes them.</summary>
+        protected void LogInPastReleaseNotes(string username)
+        {
+            LogIn(username, "secret1");
+            Assert.True(Player.WaitForText("RELEASE NOTES"));
+            Player.Click("Continue");
+        }
     }
 
     /// <summary>Drives ApiClient coroutines in the engine world, as the app's behaviours do.</summary>

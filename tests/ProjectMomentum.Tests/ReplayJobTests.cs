@@ -34,9 +34,7 @@ namespace ProjectMomentum.Tests
         private void OpenReplays()
         {
             BootOnLocalhost();
-            LogIn("alice", "secret1");
-            Assert.True(Player.WaitForText("RELEASE NOTES"));
-            Player.Click("Continue");
+            LogInPastReleaseNotes("alice");
             Assert.True(Player.WaitForText("Room - alice"));
             Player.Click("Main menu");
             Assert.True(Player.WaitForText("MAIN MENU - ALICE"));

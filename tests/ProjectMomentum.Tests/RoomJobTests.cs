@@ -15,9 +15,7 @@ namespace ProjectMomentum.Tests
             CreateAccount("alice", "secret1");
             bob = CreateAccount("bob", "secret1");
             BootOnLocalhost();
-            LogIn("alice", "secret1");
-            Assert.True(Player.WaitForText("RELEASE NOTES"));
-            Player.Click("Continue");
+            LogInPastReleaseNotes("alice");
             bob.OpenEventStream(bobEvents.Add, _ => { });
             Player.Click("Fighting room");
         }
