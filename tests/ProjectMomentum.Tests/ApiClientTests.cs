@@ -79,29 +79,32 @@ namespace ProjectMomentum.Tests
         }
 
         [Fact]
-        public void TheReplayCacheMigratesLegacyFilesAndRemovesOnlyManagedFilesOverTheLimit()
+        public void TheReplayCacheMigratesLegacyFilesAndRemovesOnlyTheOldestManagedFilesOverTheLimit()
         {
             var folder = Path.Combine(Application.persistentDataPath, "Replays");
             Directory.CreateDirectory(folder);
-            var payload = JsonUtility.ToJson(new ReplayPayloadDto { formatVersion = 2, frames = new[] { new ReplayFrameDto { type = "battle_state_changed" } } });
-            File.WriteAllText(Path.Combine(folder, "battle7.json"), payload);
-            var summary = new ReplaySummaryDto { battleId = "battle7", player1 = new BattleParticipantDto { id = "a" }, player2 = new BattleParticipantDto { id = "b" } };
-            var userFile = "{\"summary\":" + JsonUtility.ToJson(new ReplaySummaryDto { battleId = "mine", payloadSha256 = "abc" }) + ",\"payload\":" + payload + "}";
+            string Payload(int padding) => JsonUtility.ToJson(new ReplayPayloadDto { formatVersion = 2, gameVersion = new string('v', padding), frames = new[] { new ReplayFrameDto { type = "battle_state_changed" } } });
+            File.WriteAllText(Path.Combine(folder, "old.json"), Payload(600 * 1024));
+            File.WriteAllText(Path.Combine(folder, "new.json"), Payload(600 * 1024));
+            var userFile = "{\"summary\":" + JsonUtility.ToJson(new ReplaySummaryDto { battleId = "mine", payloadSha256 = "abc" }) + ",\"payload\":" + Payload(900 * 1024) + "}";
             File.WriteAllText(Path.Combine(folder, "mine.json"), userFile);
+            var summaries = new[] { new ReplaySummaryDto { battleId = "old" }, new ReplaySummaryDto { battleId = "new" } };
             var runner = Runner.Create();
 
             LocalReplayScanResult before = null, after = null;
             runner.Run(ApiClient.ScanLocalReplays(r => before = r), () => before != null);
             bool migrated = false;
-            runner.Run(ApiClient.MigrateLegacyReplayCache(new[] { summary }, () => migrated = true), () => migrated);
+            runner.Run(ApiClient.MigrateLegacyReplayCache(summaries, () => migrated = true), () => migrated);
+            File.SetLastWriteTimeUtc(Path.Combine(folder, "old.json"), System.DateTime.UtcNow.AddHours(-1));
             runner.Run(ApiClient.ScanLocalReplays(r => after = r), () => after != null);
-            ApiClient.SetReplayCacheLimitMb(-5);
+            ApiClient.SetReplayCacheLimitMb(1);
 
-            Assert.Equal((1, 1), (before.Replays.Length, before.InvalidFileCount));
-            Assert.Equal((2, 0), (after.Replays.Length, after.InvalidFileCount));
-            Assert.True(after.Replays.Single(r => r.summary.battleId == "battle7").managed);
+            Assert.Equal((1, 2), (before.Replays.Length, before.InvalidFileCount));
+            Assert.Equal((3, 0), (after.Replays.Length, after.InvalidFileCount));
+            Assert.True(after.Replays.Single(r => r.summary.battleId == "old").managed);
+            Assert.Equal(new[] { "mine.json", "new.json" }, Directory.GetFiles(folder, "*.json").Select(Path.GetFileName).Where(n => n != "index.json").OrderBy(n => n));
+            ApiClient.SetReplayCacheLimitMb(-5);
             Assert.Equal(0, ApiClient.ReplayCacheLimitMb);
-            Assert.False(File.Exists(Path.Combine(folder, "battle7.json")));
             Assert.True(File.Exists(Path.Combine(folder, "mine.json")));
         }
 

@@ -91,6 +91,20 @@ namespace ProjectMomentum.Tests
         }
 
         [Fact]
+        public void SpellSlotAndCommandTooltipsShowTheirCostsAndHotkeys()
+        {
+            StartBattleWithOpenBooks();
+            Player.Point(Player.Object("End Turn Skill"), Vector2.zero);
+            Assert.True(Player.HasText("End turn (Space)"));
+            Player.Press("q");
+
+            Player.Point(Player.Object("Spell Slot 1"), Vector2.zero);
+
+            Assert.True(Player.HasText("Summon cost"));
+            Assert.True(Player.HasText("Round gain"));
+        }
+
+        [Fact]
         public void HoveringACellShowsTheUnitsStats()
         {
             SummonSoldierAgainstMage();

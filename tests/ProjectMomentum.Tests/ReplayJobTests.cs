@@ -59,6 +59,24 @@ namespace ProjectMomentum.Tests
         }
 
         [Fact]
+        public void ALocalReplayOfAnUnknownFormatIsRefused()
+        {
+            CreateAccount("alice", "secret1");
+            var folder = Path.Combine(Application.persistentDataPath, "Replays");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "future.json"), "{\"summary\":{\"battleId\":\"b-future\",\"payloadSha256\":\"cd\"},"
+                + "\"payload\":{\"formatVersion\":9,\"frames\":[{\"type\":\"battle_books_revealed\"}]}}");
+            BootOnLocalhost();
+            LogInPastReleaseNotes("alice");
+            Player.Click("Replays");
+            Assert.True(Player.WaitUntil(() => Player.Find("LOCAL", "button") != null));
+
+            Player.Click("LOCAL");
+
+            Assert.True(Player.WaitForText("Replay format is not supported."));
+        }
+
+        [Fact]
         public void ARowPlaysItsReplayToTheResultAndKeepsItForPlayingFromDisk()
         {
             PlayFinishedBattle();

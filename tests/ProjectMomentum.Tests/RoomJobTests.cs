@@ -37,7 +37,7 @@ namespace ProjectMomentum.Tests
         }
 
         [Fact]
-        public void ALoginWhileAlreadyInTheRoomLandsInTheRoom()
+        public void ALoginWhileAlreadyInTheRoomLandsInTheRoomAndQuitGameEndsThePlayer()
         {
             bob = CreateAccount("bob", "secret1");
             BobCalls(bob.EnterRoom);
@@ -45,6 +45,8 @@ namespace ProjectMomentum.Tests
             LogIn("bob", "secret1");
 
             Assert.True(Player.WaitForText("Room - bob"));
+            Player.Click("Quit game");
+            Assert.True(UnityEngine.World.QuitRequested);
         }
 
         [Fact]
