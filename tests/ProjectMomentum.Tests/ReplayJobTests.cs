@@ -69,7 +69,7 @@ namespace ProjectMomentum.Tests
             BootOnLocalhost();
             LogInPastReleaseNotes("alice");
             Player.Click("Replays");
-            Assert.True(Player.WaitUntil(() => Player.Find("LOCAL", "button") != null));
+            Assert.True(Player.WaitForText("1 replay"));
 
             Player.Click("LOCAL");
 
