@@ -47,6 +47,10 @@ namespace ProjectMomentum.Tests
 
             Assert.True(Player.WaitUntil(() => Player.Find("Dark Pages", "button") != null));
             Assert.Equal("Dark Pages 20 Necromancer", Player.Find("Dark Pages", "button").Label.Replace("\n", " "));
+            Player.Click("Dark Pages");
+            Assert.True(Player.HasText("DARK PAGES") && Player.HasText("20 / 20"));
+            Player.Click(">");
+            Assert.True(Player.HasText("Grimoire of Bones"));
         }
     }
 }
