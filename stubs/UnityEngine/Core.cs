@@ -70,8 +70,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         private bool active = true;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -198,10 +196,6 @@ namespace UnityEngine
             if (coroutine != null) coroutine.done = true;
         }
 
-        public void StopAllCoroutines()
-        {
-            foreach (var c in World.coroutines) if (c.owner == this) c.done = true;
-        }
     }
 
     public class YieldInstruction { }
@@ -210,14 +204,6 @@ namespace UnityEngine
     {
         internal readonly float seconds;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
-    }
-
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
     }
 
     public sealed class Coroutine : YieldInstruction
@@ -239,8 +225,6 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; }
-        public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
         public event Action<AsyncOperation> completed;
 
         internal void Finish()
@@ -492,7 +476,6 @@ namespace UnityEngine
                     case WaitForSeconds _ when Time.time < c.waitUntil: return;
                     case Coroutine inner when !inner.done: return;
                     case AsyncOperation op when !op.isDone: return;
-                    case CustomYieldInstruction custom when custom.keepWaiting: return;
                     case FrameWait _ when Time.frameCount <= c.waitFrame: return;
                 }
                 c.waitingOn = null;
@@ -514,9 +497,6 @@ namespace UnityEngine
                         c.waitingOn = wait;
                         c.waitUntil = Time.time + wait.seconds;
                         return;
-                    case CustomYieldInstruction custom:
-                        c.waitingOn = custom;
-                        break;
                     case IEnumerator nested:
                         c.stack.Push(nested);
                         break;

@@ -44,7 +44,6 @@ namespace UnityEngine.InputSystem
         public KeyControl enterKey => Key("enter");
         public KeyControl numpadEnterKey => Key("numpadEnter");
         public KeyControl tabKey => Key("tab");
-        public KeyControl escapeKey => Key("escape");
         public KeyControl upArrowKey => Key("up");
         public KeyControl downArrowKey => Key("down");
         public KeyControl leftArrowKey => Key("left");

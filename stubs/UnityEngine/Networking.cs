@@ -13,7 +13,6 @@ namespace UnityEngine.Networking
     public class DownloadHandler : IDisposable
     {
         private readonly MemoryStream buffer = new MemoryStream();
-        public byte[] data => buffer.ToArray();
         public string text => Encoding.UTF8.GetString(buffer.ToArray());
         protected virtual bool ReceiveData(byte[] data, int dataLength) { buffer.Write(data, 0, dataLength); return true; }
         protected virtual void CompleteContent() { }
@@ -27,14 +26,12 @@ namespace UnityEngine.Networking
     public abstract class DownloadHandlerScript : DownloadHandler
     {
         protected DownloadHandlerScript() { }
-        protected DownloadHandlerScript(byte[] preallocatedBuffer) { }
     }
 
     public class UploadHandler : IDisposable
     {
         internal byte[] payload;
         public string contentType { get; set; }
-        public byte[] data => payload;
         public void Dispose() { }
     }
 
@@ -43,10 +40,7 @@ namespace UnityEngine.Networking
         public UploadHandlerRaw(byte[] data) { payload = data; }
     }
 
-    public sealed class UnityWebRequestAsyncOperation : AsyncOperation
-    {
-        public UnityWebRequest webRequest { get; internal set; }
-    }
+    public sealed class UnityWebRequestAsyncOperation : AsyncOperation { }
 
     public class UnityWebRequest : IDisposable
     {
@@ -55,7 +49,6 @@ namespace UnityEngine.Networking
         private static readonly HttpClient Http = new HttpClient(new SocketsHttpHandler { PooledConnectionLifetime = TimeSpan.FromMinutes(1) }) { Timeout = Timeout.InfiniteTimeSpan };
         private readonly Dictionary<string, string> headers = new Dictionary<string, string>();
         private readonly CancellationTokenSource cancel = new CancellationTokenSource();
-        private readonly Dictionary<string, string> responseHeaders = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         private UnityWebRequestAsyncOperation operation;
         private bool aborted, disposed;
 
@@ -69,9 +62,6 @@ namespace UnityEngine.Networking
             this.uploadHandler = uploadHandler;
         }
 
-        public const string kHttpVerbGET = "GET";
-        public const string kHttpVerbPOST = "POST";
-        public const string kHttpVerbPUT = "PUT";
         public string url { get; set; }
         public string method { get; set; }
         public int timeout { get; set; }
@@ -82,27 +72,14 @@ namespace UnityEngine.Networking
         public string error { get; private set; }
         public bool isDone { get; private set; }
 
-        public static UnityWebRequest Get(string url) => new UnityWebRequest(url, kHttpVerbGET);
-
-        public static UnityWebRequest Post(string url, string postData, string contentType)
-        {
-            var upload = new UploadHandlerRaw(Encoding.UTF8.GetBytes(postData ?? string.Empty)) { contentType = contentType };
-            return new UnityWebRequest(url, kHttpVerbPOST, new DownloadHandlerBuffer(), upload);
-        }
-
-        public static UnityWebRequest Put(string url, string bodyData)
-        {
-            var upload = new UploadHandlerRaw(Encoding.UTF8.GetBytes(bodyData ?? string.Empty));
-            return new UnityWebRequest(url, kHttpVerbPUT, new DownloadHandlerBuffer(), upload);
-        }
+        public static UnityWebRequest Get(string url) => new UnityWebRequest(url, "GET");
 
         public void SetRequestHeader(string name, string value) => headers[name] = value;
-        public string GetResponseHeader(string name) => responseHeaders.TryGetValue(name, out var v) ? v : null;
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
             if (operation != null) return operation;
-            operation = new UnityWebRequestAsyncOperation { webRequest = this };
+            operation = new UnityWebRequestAsyncOperation();
             if (timeout > 0) cancel.CancelAfter(TimeSpan.FromSeconds(timeout));
             _ = Task.Run(Run);
             return operation;
@@ -132,8 +109,6 @@ namespace UnityEngine.Networking
                 }
                 using var response = await Http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancel.Token);
                 code = (long)response.StatusCode;
-                foreach (var h in response.Headers) responseHeaders[h.Key] = string.Join(",", h.Value);
-                foreach (var h in response.Content.Headers) responseHeaders[h.Key] = string.Join(",", h.Value);
                 using var stream = await response.Content.ReadAsStreamAsync(cancel.Token);
                 var chunk = new byte[8192];
                 int read;

@@ -18,9 +18,6 @@ namespace UnityEngine
     public enum HorizontalWrapMode { Wrap, Overflow }
     public enum VerticalWrapMode { Truncate, Overflow }
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp }
-    public enum TextureFormat { RGBA32 = 4 }
 
     public static class Application
     {
@@ -29,8 +26,6 @@ namespace UnityEngine
 
         public static bool isMobilePlatform => false;
         public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static string productName => "Project Momentum";
 
         public static RuntimePlatform platform =>
             OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
@@ -85,7 +80,6 @@ namespace UnityEngine
         public static float deltaTime { get; private set; }
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
-        public static float realtimeSinceStartup => unscaledTime;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; private set; }
 
@@ -152,7 +146,6 @@ namespace UnityEngine
         public static int GetInt(string key, int defaultValue = 0) => Values.TryGetValue(key, out var v) && int.TryParse(v, out var i) ? i : defaultValue;
         public static void SetString(string key, string value) => Values[key] = value;
         public static void SetInt(string key, int value) => Values[key] = value.ToString();
-        public static void DeleteKey(string key) => Values.Remove(key);
         public static void Save() => File.WriteAllText(FilePath, JsonSerializer.Serialize(Values));
     }
 
@@ -160,29 +153,20 @@ namespace UnityEngine
     {
         public int width { get; protected set; }
         public int height { get; protected set; }
-        public FilterMode filterMode { get; set; }
-        public TextureWrapMode wrapMode { get; set; }
     }
 
     public sealed class Texture2D : Texture
     {
         private Color32[] pixels;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, false) { }
-
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain)
+        public Texture2D(int width, int height)
         {
             this.width = width;
             this.height = height;
             pixels = new Color32[width * height];
         }
 
-        public bool isReadable => true;
         public Color32[] GetPixels32() => (Color32[])pixels.Clone();
-        public void SetPixels32(Color32[] colors) => pixels = (Color32[])colors.Clone();
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-        public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
-        public void Apply() { }
 
         internal static Texture2D FromPng(byte[] png)
         {
@@ -206,7 +190,6 @@ namespace UnityEngine
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
@@ -229,23 +212,13 @@ namespace UnityEngine
     {
         private readonly Dictionary<string, object> properties = new Dictionary<string, object>();
         public Material(Shader shader) { this.shader = shader; name = shader?.name; }
-        public Material(Material source) { shader = source.shader; properties = new Dictionary<string, object>(source.properties); }
         public Shader shader { get; set; }
         public void SetColor(string property, Color value) => properties[property] = value;
         public void SetFloat(string property, float value) => properties[property] = value;
-        public float GetFloat(string property) => properties.TryGetValue(property, out var v) && v is float f ? f : 0f;
-        public Color GetColor(string property) => properties.TryGetValue(property, out var v) && v is Color c ? c : Color.clear;
     }
 
-    public sealed class TextAsset : Object
-    {
-        public string text { get; internal set; }
-    }
-
-    public class Camera : Behaviour
-    {
-        public static Camera main => null;
-    }
+    /// <summary>Named only: overlay canvases need no camera.</summary>
+    public class Camera : Behaviour { }
 
     public static class Resources
     {
@@ -270,7 +243,6 @@ namespace UnityEngine
                     : Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f), 100f);
             }
             else if ((extension == ".ttf" || extension == ".otf") && typeof(T) == typeof(Font)) loaded = new Font(name);
-            else if (typeof(T) == typeof(TextAsset)) loaded = new TextAsset { name = name, text = File.ReadAllText(file) };
             return loaded as T;
         }
 
@@ -344,7 +316,6 @@ namespace UnityEngine.SceneManagement
     {
         public string name { get; internal set; }
         public bool isLoaded => name != null && SceneManager.loaded.Contains(name);
-        public bool IsValid() => name != null;
     }
 
     /// <summary>
@@ -353,12 +324,8 @@ namespace UnityEngine.SceneManagement
     public static class SceneManager
     {
         internal static readonly HashSet<string> loaded = new HashSet<string>();
-        private static string active;
-
-        internal static void Reset() { loaded.Clear(); active = null; }
+        internal static void Reset() => loaded.Clear();
         public static Scene GetSceneByName(string name) => new Scene { name = name };
-        public static Scene GetActiveScene() => new Scene { name = active };
-
         public static AsyncOperation LoadSceneAsync(string name, LoadSceneMode mode)
         {
             var op = new AsyncOperation();
@@ -373,12 +340,7 @@ namespace UnityEngine.SceneManagement
             return op;
         }
 
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.isLoaded) return false;
-            active = scene.name;
-            return true;
-        }
+        public static bool SetActiveScene(Scene scene) => scene.isLoaded;
     }
 }
 

@@ -61,7 +61,7 @@ namespace UnityEngine.EventSystems
             for (var t = go.transform; t != null; t = t.parent)
             {
                 var canvas = t.gameObject.GetComponent<Canvas>();
-                if (canvas != null && (canvas.overrideSorting || canvas.isRootCanvas)) return canvas.sortingOrder;
+                if (canvas != null && canvas.isRootCanvas) return canvas.sortingOrder;
             }
             return 0;
         }
@@ -107,7 +107,6 @@ namespace UnityEngine.EventSystems
             var chain = new List<GameObject>();
             for (var t = hit != null ? hit.transform : null; t != null; t = t.parent) chain.Add(t.gameObject);
             var data = Data(position, PointerEventData.InputButton.Left);
-            data.pointerEnter = hit;
             foreach (var old in hovered.Where(h => h != null && !chain.Contains(h)).ToList())
                 foreach (var handler in Handlers<IPointerExitHandler>(old)) handler.OnPointerExit(data);
             foreach (var go in chain.Where(c => !hovered.Contains(c)).Reverse().ToList())
@@ -126,7 +125,6 @@ namespace UnityEngine.EventSystems
             pressPosition = position;
             var hit = target ?? Raycast(position);
             var data = Data(position, button);
-            data.pointerPress = hit;
             var downTarget = Target<IPointerDownHandler>(hit);
             pressed = downTarget != null ? downTarget : hit;
             clickTarget = Target<IPointerClickHandler>(hit);

@@ -13,7 +13,6 @@ namespace UnityEngine
         internal readonly List<Transform> children = new List<Transform>();
         public Vector3 localScale { get; set; } = Vector3.one;
         public Quaternion localRotation { get; set; } = Quaternion.identity;
-        public Quaternion rotation { get => localRotation; set => localRotation = value; }
         public virtual Vector3 localPosition { get; set; }
 
         public Transform parent
@@ -24,9 +23,7 @@ namespace UnityEngine
 
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
-        public int GetSiblingIndex() => parentTransform != null ? parentTransform.children.IndexOf(this) : World.roots.IndexOf(this);
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
-        public Transform root => parentTransform == null ? this : parentTransform.root;
 
         public void SetParent(Transform newParent) => SetParent(newParent, true);
 
@@ -188,16 +185,6 @@ namespace UnityEngine
             corners[3] = TransformPoint(new Vector3(r.xMax, r.yMin, 0));
         }
 
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            var parentSize = ParentRect.size;
-            var d = sizeDelta;
-            if (axis == Axis.Horizontal) d.x = size - parentSize.x * (anchorMax.x - anchorMin.x);
-            else d.y = size - parentSize.y * (anchorMax.y - anchorMin.y);
-            sizeDelta = d;
-        }
-
-        public enum Axis { Horizontal, Vertical }
     }
 
     public static class RectTransformUtility

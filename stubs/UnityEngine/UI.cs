@@ -13,9 +13,7 @@ namespace UnityEngine
     {
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
         public Camera worldCamera { get; set; }
-        public float scaleFactor => 1f;
 
         public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
 
@@ -38,7 +36,6 @@ namespace UnityEngine
 
     public sealed class CanvasRenderer : Component
     {
-        public bool cull { get; set; }
     }
 }
 
@@ -56,7 +53,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction> listeners = new List<UnityAction>();
         public void AddListener(UnityAction call) => listeners.Add(call);
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
         public override void RemoveAllListeners() => listeners.Clear();
         public void Invoke() { foreach (var l in listeners.ToList()) l(); }
     }
@@ -65,7 +61,6 @@ namespace UnityEngine.Events
     {
         private readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => listeners.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => listeners.Remove(call);
         public override void RemoveAllListeners() => listeners.Clear();
         public void Invoke(T0 arg) { foreach (var l in listeners.ToList()) l(arg); }
     }
@@ -93,8 +88,6 @@ namespace UnityEngine.EventSystems
     public class BaseEventData
     {
         public BaseEventData(EventSystem eventSystem) { }
-        public bool used { get; private set; }
-        public void Use() => used = true;
     }
 
     public class PointerEventData : BaseEventData
@@ -102,15 +95,10 @@ namespace UnityEngine.EventSystems
         public enum InputButton { Left = 0, Right = 1, Middle = 2 }
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public Vector2 position { get; set; }
-        public Vector2 delta { get; set; }
         public Vector2 pressPosition { get; set; }
         public InputButton button { get; set; }
         public int pointerId { get; set; } = -1;
-        public int clickCount { get; set; } = 1;
         public Camera pressEventCamera => null;
-        public Camera enterEventCamera => null;
-        public GameObject pointerEnter { get; set; }
-        public GameObject pointerPress { get; set; }
     }
 
     public sealed class EventSystem : UIBehaviour
@@ -153,14 +141,12 @@ namespace UnityEngine.UI
 
     public sealed class VertexHelper : IDisposable
     {
-        public readonly List<UIVertex> Vertices = new List<UIVertex>();
-        public readonly List<int> Indices = new List<int>();
-        public int currentVertCount => Vertices.Count;
-        public int currentIndexCount => Indices.Count;
-        public void Clear() { Vertices.Clear(); Indices.Clear(); }
-        public void AddVert(Vector3 position, Color32 color, Vector4 uv0) => Vertices.Add(new UIVertex { position = position, color = color, uv0 = uv0 });
-        public void AddVert(UIVertex vertex) => Vertices.Add(vertex);
-        public void AddTriangle(int a, int b, int c) { Indices.Add(a); Indices.Add(b); Indices.Add(c); }
+        private readonly List<UIVertex> vertices = new List<UIVertex>();
+        private readonly List<int> indices = new List<int>();
+        public int currentVertCount => vertices.Count;
+        public void Clear() { vertices.Clear(); indices.Clear(); }
+        public void AddVert(Vector3 position, Color32 color, Vector4 uv0) => vertices.Add(new UIVertex { position = position, color = color, uv0 = uv0 });
+        public void AddTriangle(int a, int b, int c) { indices.Add(a); indices.Add(b); indices.Add(c); }
         public void Dispose() { }
     }
 
@@ -171,51 +157,22 @@ namespace UnityEngine.UI
         public bool raycastTarget { get; set; } = true;
         public virtual Material material { get; set; }
         public RectTransform rectTransform => (RectTransform)transform;
-        public Canvas canvas => GetComponentInParent<Canvas>();
-        public bool verticesDirty { get; private set; }
-        public void SetVerticesDirty() => verticesDirty = true;
-        public void SetAllDirty() => verticesDirty = true;
-        public void SetMaterialDirty() { }
+        public void SetVerticesDirty() { }
         public Rect GetPixelAdjustedRect() => rectTransform.rect;
 
-        /// <summary>Builds the mesh the way the renderer would ask for it; the host and tests may call it.</summary>
-        public VertexHelper BuildMesh()
-        {
-            var helper = new VertexHelper();
-            OnPopulateMesh(helper);
-            verticesDirty = false;
-            return helper;
-        }
-
-        protected virtual void OnPopulateMesh(VertexHelper vh)
-        {
-            var r = GetPixelAdjustedRect();
-            vh.Clear();
-            vh.AddVert(new Vector3(r.xMin, r.yMin), color, Vector2.zero);
-            vh.AddVert(new Vector3(r.xMin, r.yMax), color, Vector2.up);
-            vh.AddVert(new Vector3(r.xMax, r.yMax), color, Vector2.one);
-            vh.AddVert(new Vector3(r.xMax, r.yMin), color, Vector2.right);
-            vh.AddTriangle(0, 1, 2);
-            vh.AddTriangle(2, 3, 0);
-        }
+        protected virtual void OnPopulateMesh(VertexHelper vh) => vh.Clear();
     }
 
     public abstract class MaskableGraphic : Graphic
     {
-        public bool maskable { get; set; } = true;
     }
 
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
         public Sprite sprite { get; set; }
         public Type type { get; set; }
         public bool preserveAspect { get; set; }
-        public float fillAmount { get; set; } = 1f;
-        public FillMethod fillMethod { get; set; }
-        public int fillOrigin { get; set; }
-        public void SetNativeSize() { if (sprite != null) rectTransform.sizeDelta = sprite.rect.size; }
     }
 
     public class Text : MaskableGraphic
@@ -231,8 +188,6 @@ namespace UnityEngine.UI
         public bool resizeTextForBestFit { get; set; }
         public int resizeTextMinSize { get; set; } = 10;
         public int resizeTextMaxSize { get; set; } = 40;
-        public bool supportRichText { get; set; } = true;
-        public float lineSpacing { get; set; } = 1f;
 
         // There is no font rasteriser: sizes are estimated from the character count.
         private string[] Lines => System.Text.RegularExpressions.Regex.Replace(text, "<[^>]+>", string.Empty).Split('\n');
@@ -246,7 +201,7 @@ namespace UnityEngine.UI
                 int rows = 0;
                 foreach (var line in Lines)
                     rows += horizontalOverflow == HorizontalWrapMode.Wrap && width > 0 ? Math.Max(1, (int)Math.Ceiling(line.Length * fontSize * 0.52f / width)) : 1;
-                return rows * fontSize * 1.15f * lineSpacing;
+                return rows * fontSize * 1.15f;
             }
         }
     }
@@ -255,7 +210,7 @@ namespace UnityEngine.UI
     {
         public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor;
         public float colorMultiplier, fadeDuration;
-        public static ColorBlock defaultColorBlock => new ColorBlock { normalColor = Color.white, highlightedColor = Color.white, pressedColor = Color.white, selectedColor = Color.white, disabledColor = Color.gray, colorMultiplier = 1, fadeDuration = 0.1f };
+        public static ColorBlock defaultColorBlock => new ColorBlock { normalColor = Color.white, highlightedColor = Color.white, pressedColor = Color.white, selectedColor = Color.white, disabledColor = new Color(0.5f, 0.5f, 0.5f, 1f), colorMultiplier = 1, fadeDuration = 0.1f };
     }
 
     public struct Navigation
@@ -272,8 +227,6 @@ namespace UnityEngine.UI
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
         public Graphic targetGraphic { get; set; }
         public Navigation navigation { get; set; }
-        public Image image { get => targetGraphic as Image; set => targetGraphic = value; }
-        public virtual bool IsInteractable() => interactable;
         public virtual void Select() { if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(gameObject); }
         public virtual void OnPointerDown(PointerEventData eventData) { }
         public virtual void OnPointerUp(PointerEventData eventData) { }
@@ -288,7 +241,7 @@ namespace UnityEngine.UI
 
         public virtual void OnPointerClick(PointerEventData eventData)
         {
-            if (eventData.button != PointerEventData.InputButton.Left || !IsActive() || !IsInteractable()) return;
+            if (eventData.button != PointerEventData.InputButton.Left || !IsActive() || !interactable) return;
             onClick.Invoke();
         }
     }
@@ -314,7 +267,7 @@ namespace UnityEngine.UI
 
         public virtual void OnPointerClick(PointerEventData eventData)
         {
-            if (eventData.button != PointerEventData.InputButton.Left || !IsActive() || !IsInteractable()) return;
+            if (eventData.button != PointerEventData.InputButton.Left || !IsActive() || !interactable) return;
             isOn = !isOn;
         }
     }
@@ -331,7 +284,6 @@ namespace UnityEngine.UI
         private Graphic placeholderValue;
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
-        public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
         public ContentType contentType { get; set; }
         public LineType lineType { get; set; }
         public int characterLimit { get; set; }
@@ -339,7 +291,6 @@ namespace UnityEngine.UI
         public float caretBlinkRate { get; set; } = 0.85f;
         public Color caretColor { get; set; }
         public bool customCaretColor { get; set; }
-        public Color selectionColor { get; set; }
         public int caretPosition { get; set; }
         public int selectionAnchorPosition { get; set; }
         public int selectionFocusPosition { get; set; }
@@ -391,7 +342,6 @@ namespace UnityEngine.UI
             caretPosition = selectionAnchorPosition = selectionFocusPosition = value.Length;
         }
 
-        public void DeactivateInputField() => isFocused = false;
 
         public override void Select()
         {
@@ -407,15 +357,11 @@ namespace UnityEngine.UI
         }
 
         /// <summary>The host's Enter on a focused single-line field ends the edit, as in Unity.</summary>
-        public void Submit()
-        {
-            EndEdit();
-            onSubmit.Invoke(value);
-        }
+        public void Submit() => EndEdit();
 
         public virtual void OnPointerClick(PointerEventData eventData)
         {
-            if (eventData.button != PointerEventData.InputButton.Left || !IsActive() || !IsInteractable()) return;
+            if (eventData.button != PointerEventData.InputButton.Left || !IsActive() || !interactable) return;
             Select();
         }
     }
@@ -430,11 +376,7 @@ namespace UnityEngine.UI
         public MovementType movementType { get; set; } = MovementType.Elastic;
         public float scrollSensitivity { get; set; } = 1f;
         public Scrollbar verticalScrollbar { get; set; }
-        public Scrollbar horizontalScrollbar { get; set; }
         public float verticalNormalizedPosition { get; set; } = 1f;
-        public float horizontalNormalizedPosition { get; set; }
-        public Vector2 normalizedPosition { get => new Vector2(horizontalNormalizedPosition, verticalNormalizedPosition); set { horizontalNormalizedPosition = value.x; verticalNormalizedPosition = value.y; } }
-        public void StopMovement() { }
     }
 
     public class Scrollbar : Selectable
@@ -442,13 +384,11 @@ namespace UnityEngine.UI
         public enum Direction { LeftToRight, RightToLeft, BottomToTop, TopToBottom }
         public Direction direction { get; set; }
         public RectTransform handleRect { get; set; }
-        public float value { get; set; }
-        public float size { get; set; } = 1f;
     }
 
     public abstract class LayoutGroup : UIBehaviour
     {
-        public RectOffset padding { get; set; } = new RectOffset();
+        public RectOffset padding { get; set; } = new RectOffset(0, 0, 0, 0);
         public TextAnchor childAlignment { get; set; }
     }
 
@@ -462,23 +402,16 @@ namespace UnityEngine.UI
     }
 
     public sealed class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-    public sealed class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
 
     public sealed class LayoutElement : UIBehaviour
     {
         public float minWidth { get; set; } = -1;
-        public float minHeight { get; set; } = -1;
-        public float preferredWidth { get; set; } = -1;
-        public float preferredHeight { get; set; } = -1;
         public float flexibleWidth { get; set; } = -1;
-        public float flexibleHeight { get; set; } = -1;
-        public bool ignoreLayout { get; set; }
     }
 
     public sealed class ContentSizeFitter : UIBehaviour
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
-        public FitMode horizontalFit { get; set; }
         public FitMode verticalFit { get; set; }
     }
 
