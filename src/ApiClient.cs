@@ -333,7 +333,7 @@ namespace ProjectMomentum.Client
                 foreach (var path in ReplayFiles())
                 {
                     var envelope = ReadEnvelope(path);
-                    if (envelope != null && envelope.summary != null)
+                    if (!string.IsNullOrEmpty(envelope?.summary?.battleId))
                     {
                         continue;
                     }
@@ -356,8 +356,11 @@ namespace ProjectMomentum.Client
                         continue;
                     }
 
-                    File.Delete(path);
-                    StoreManagedReplay(summary, payload, string.IsNullOrEmpty(summary.payloadSha256) ? hash : summary.payloadSha256);
+                    var stored = StoreManagedReplay(summary, payload, string.IsNullOrEmpty(summary.payloadSha256) ? hash : summary.payloadSha256);
+                    if (stored != null && stored != path)
+                    {
+                        File.Delete(path);
+                    }
                 }
             }
             catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException)
@@ -521,11 +524,12 @@ namespace ProjectMomentum.Client
             File.WriteAllText(Path.Combine(ReplayFolder, ReplayIndexFileName), JsonUtility.ToJson(new ReplayIndexDto { entries = entries.ToArray() }));
         }
 
-        private static void StoreManagedReplay(ReplaySummaryDto summary, ReplayPayloadDto payload, string payloadSha256)
+        /// <summary>Returns the path of the file it wrote, or null when nothing was written.</summary>
+        private static string StoreManagedReplay(ReplaySummaryDto summary, ReplayPayloadDto payload, string payloadSha256)
         {
             if (summary == null || string.IsNullOrEmpty(summary.battleId))
             {
-                return;
+                return null;
             }
 
             try
@@ -536,16 +540,19 @@ namespace ProjectMomentum.Client
                 }
 
                 var fileName = string.Concat(summary.battleId.Split(Path.GetInvalidFileNameChars())) + ".json";
-                File.WriteAllText(Path.Combine(ReplayFolder, fileName), JsonUtility.ToJson(new ReplayFileEnvelope { summary = summary, payload = payload }));
+                var path = Path.Combine(ReplayFolder, fileName);
+                File.WriteAllText(path, JsonUtility.ToJson(new ReplayFileEnvelope { summary = summary, payload = payload }));
                 var entries = ReadReplayIndex();
                 entries.RemoveAll(entry => entry.fileName == fileName);
                 entries.Add(new ReplayIndexEntryDto { fileName = fileName, battleId = summary.battleId, payloadSha256 = summary.payloadSha256, managed = true });
                 WriteReplayIndex(entries);
                 EnforceReplayCacheLimit();
+                return path;
             }
             catch (Exception exception) when (exception is IOException || exception is UnauthorizedAccessException)
             {
                 Debug.LogWarning("Replay could not be cached: " + exception.Message);
+                return null;
             }
         }
 
@@ -658,6 +665,7 @@ namespace ProjectMomentum.Client
 
         public void Reset()
         {
+            throw new NotSupportedException();
         }
     }
 }

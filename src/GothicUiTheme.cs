@@ -3,8 +3,8 @@ using UnityEngine;
 namespace ProjectMomentum.Client.GothicUI
 {
     /// <summary>
-    /// Shared look of the gothic UI. The body font follows the same chain as the app's own text:
-    /// the bundled font first, then Unity's built-in fonts.
+    /// Shared look of the gothic UI: the bundled body font. Callers fall back to a built-in font
+    /// themselves when it is missing.
     /// </summary>
     public sealed class GothicUiTheme
     {
@@ -13,16 +13,6 @@ namespace ProjectMomentum.Client.GothicUI
         public static GothicUiTheme LoadDefault()
         {
             var font = Resources.Load<Font>("Fonts/EBGaramond-VariableFont_wght");
-            if (font == null)
-            {
-                font = Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");
-            }
-
-            if (font == null)
-            {
-                font = Resources.GetBuiltinResource<Font>("Arial.ttf");
-            }
-
             return new GothicUiTheme { BodyFont = font };
         }
     }

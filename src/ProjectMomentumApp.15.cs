@@ -651,7 +651,6 @@ namespace ProjectMomentum.Client
             menuButtonSprite = LoadUiSprite("UI/gothic_button");
             battleBackgroundSprite = LoadUiSprite("UI/battle_background");
             queueFrameSprite = LoadUiSprite("UI/queue_frame");
-            attackIconSprite = LoadSpriteByKey("icon_attack");
             endTurnIconSprite = LoadSpriteByKey("icon_end_turn");
             healthIconSprite = LoadSpriteByKey("icon_health");
             manaIconSprite = LoadSpriteByKey("icon_mana");

@@ -709,9 +709,9 @@ namespace ProjectMomentum.Client
                     // the clock moves 32 ms.
                     replayPlaybackClockMs = Mathf.Min(currentReplay.durationMs, replayPlaybackClockMs + Time.unscaledDeltaTime * 1000f * speed);
                     replayElapsedMs = Mathf.FloorToInt(replayPlaybackClockMs);
-                    // This applies every frame whose offset the clock has reached, without
-                    // animation, so a large time step or a high speed catches up in one update
-                    // instead of lagging behind.
+                    // This applies every frame whose offset the clock has reached, keeping the
+                    // running clock rather than resetting it to each frame's offset, so a large
+                    // time step or a high speed catches up in one update instead of lagging behind.
                     while (replayFrameIndex < currentReplay.frames.Length - 1 && currentReplay.frames[replayFrameIndex + 1].offsetMs <= replayPlaybackClockMs)
                         ApplyReplayFrameAtIndex(replayFrameIndex + 1, synchronizeClock: false);
                 }

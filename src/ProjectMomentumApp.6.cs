@@ -565,7 +565,7 @@ namespace ProjectMomentum.Client
             registerPasswordInput.interactable = true;
             verificationCodeInput.SetTextWithoutNotify(string.Empty);
             SetVerificationInputVisible(false);
-            var submitText = registerSubmitButton.GetComponentInChildren<Text>();
+            var submitText = registerSubmitButton.GetComponentInChildren<Text>(true);
             if (submitText != null)
             {
                 submitText.text = "Register";

@@ -377,6 +377,8 @@ namespace ProjectMomentum.Client
         private void BuildUi()
         {
             EnsureEventSystem();
+            // Loaded before the authored views are bound, since their buttons use the menu sprite.
+            LoadBattleSprites();
             FrontendView authoredFrontendView = FindAnyObjectByType<FrontendView>();
             if (authoredFrontendView != null && authoredFrontendView.IsConfigured)
             {
@@ -408,7 +410,6 @@ namespace ProjectMomentum.Client
             // Forced once here, after the canvas and safe area root exist, so the first frame is
             // laid out before Update's change check takes over.
             ApplySafeAreaIfNeeded(true);
-            LoadBattleSprites();
             if (loginPanel == null) BuildLoginPanel();
             if (registerPanel == null) BuildRegisterPanel();
             BuildPasswordResetPanel();

@@ -21,7 +21,7 @@ namespace ProjectMomentum.Client
             // intensity of 0.5.
             float intensity = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(Progress / 0.34f));
             // Fades out over the last 30% of Progress, reaching zero at 1.
-            float fadeOut = 1f - Mathf.SmoothStep(0.70f, 1f, Progress);
+            float fadeOut = 1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((Progress - 0.70f) / 0.30f));
             float flicker = 0.78f + (Mathf.Sin(Progress * Mathf.PI * 5.5f) * 0.22f);
             float strength = Mathf.Clamp01(intensity * fadeOut);
             // Emits no geometry when nearly invisible, at the very start and the end.
@@ -121,7 +121,7 @@ namespace ProjectMomentum.Client
                 float y = center.y + radiusY * 0.15f + rect.height * Mathf.Lerp(0.04f, 0.58f, life);
                 float size = rect.width * Mathf.Lerp(0.008f, 0.018f, 1f - life);
                 // Sparks fade out over the last 32% of their life.
-                byte alpha = Alpha(190f * strength * (1f - Mathf.SmoothStep(0.68f, 1f, life)));
+                byte alpha = Alpha(190f * strength * (1f - Mathf.SmoothStep(0f, 1f, Mathf.Clamp01((life - 0.68f) / 0.32f))));
                 AddDiamond(vh, new Vector2(x, y), size, new Color32(255, 238, 82, alpha));
             }
         }

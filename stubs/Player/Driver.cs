@@ -190,7 +190,6 @@ namespace ProjectMomentum.Player
             var field = item.Target.GetComponent<InputField>();
             Queue(() =>
             {
-                EventSystem.current?.SetSelectedGameObject(field.gameObject);
                 field.ActivateInputField();
                 field.text = text;
                 field.caretPosition = field.selectionAnchorPosition = field.selectionFocusPosition = field.text.Length;

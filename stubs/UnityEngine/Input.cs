@@ -101,11 +101,6 @@ namespace UnityEngine.InputSystem.LowLevel
             foreach (var key in Keyboard.current.All) key.pressedThisFrame = key.releasedThisFrame = false;
             foreach (var button in new[] { Mouse.current.leftButton, Mouse.current.rightButton }) button.pressedThisFrame = button.releasedThisFrame = false;
         }
-
-        public static bool Pending
-        {
-            get { lock (queued) return queued.Count > 0; }
-        }
     }
 }
 

@@ -12,7 +12,6 @@ namespace UnityEngine.EventSystems
     {
         private static readonly List<GameObject> hovered = new List<GameObject>();
         private static GameObject pressed, clickTarget, dragTarget;
-        private static Vector2 pressPosition;
 
         internal static void Reset()
         {
@@ -95,8 +94,7 @@ namespace UnityEngine.EventSystems
         {
             position = position,
             button = button,
-            pointerId = button == PointerEventData.InputButton.Left ? -1 : button == PointerEventData.InputButton.Right ? -2 : -3,
-            pressPosition = pressPosition
+            pointerId = button == PointerEventData.InputButton.Left ? -1 : button == PointerEventData.InputButton.Right ? -2 : -3
         };
 
         /// <summary>Moves the pointer: exit and enter where the hovered chain changes, then move.</summary>
@@ -122,7 +120,6 @@ namespace UnityEngine.EventSystems
         public static void Down(Vector2 position, PointerEventData.InputButton button, GameObject target = null)
         {
             Move(position);
-            pressPosition = position;
             var hit = target ?? Raycast(position);
             var data = Data(position, button);
             var downTarget = Target<IPointerDownHandler>(hit);

@@ -95,7 +95,6 @@ namespace UnityEngine.EventSystems
         public enum InputButton { Left = 0, Right = 1, Middle = 2 }
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public Vector2 position { get; set; }
-        public Vector2 pressPosition { get; set; }
         public InputButton button { get; set; }
         public int pointerId { get; set; } = -1;
         public Camera pressEventCamera => null;
@@ -125,8 +124,6 @@ namespace UnityEngine.EventSystems
             selected = target;
             if (previous != null) previous.GetComponent<UI.InputField>()?.EndEdit();
         }
-
-        public void SetSelectedGameObject(GameObject target, BaseEventData eventData) => SetSelectedGameObject(target);
     }
 }
 
@@ -338,6 +335,7 @@ namespace UnityEngine.UI
 
         public void ActivateInputField()
         {
+            if (EventSystem.current != null) EventSystem.current.SetSelectedGameObject(gameObject);
             isFocused = true;
             caretPosition = selectionAnchorPosition = selectionFocusPosition = value.Length;
         }

@@ -69,6 +69,9 @@ namespace ProjectMomentum.Tests
             Player.Click("Verify Email");
 
             Assert.True(Player.WaitForText("MAIN MENU - BOB"));
+            Player.Click("Log out");
+            Player.Click("Register");
+            Assert.NotNull(Player.Find("Register", "button"));
         }
 
         [Fact]

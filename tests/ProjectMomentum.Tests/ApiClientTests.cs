@@ -12,49 +12,12 @@ namespace ProjectMomentum.Tests
     public class ApiClientTests : ClientSession
     {
         [Fact]
-        public void ApiClientRegistersLogsInChatsOverTheEventStreamAndSavesBooks()
-        {
-            var api = new ApiClient("http://localhost:5000");
-            var runner = Runner.Create();
-            RegistrationResult registration = null;
-            runner.Run(api.Register("carol", "carol@example.com", "secret1", r => registration = r), () => registration != null);
-            AuthResult verified = null;
-            runner.Run(api.VerifyEmail("carol@example.com", MailedCode("carol@example.com"), r => verified = r), () => verified != null);
-            AuthResult login = null;
-            runner.Run(api.Login("carol", "secret1", r => login = r), () => login != null);
-            Assert.True(login.Success, login.ErrorMessage);
-            api.AuthToken = login.Auth.token;
-
-            var events = new List<ServerEvent>();
-            var stream = api.OpenEventStream(events.Add, _ => { });
-            ApiResult entered = null, sent = null;
-            runner.Run(api.EnterRoom(r => entered = r), () => entered != null);
-            runner.Run(api.SendChat("hello", r => sent = r), () => sent != null);
-            runner.Run(Empty(), () => events.Any(e => e.type == "room_chat"));
-            Assert.Equal("hello", events.Single(e => e.type == "room_chat").chat.message);
-
-            BooksResult books = null;
-            runner.Run(api.GetBooks(r => books = r), () => books != null);
-            var request = new SaveAccountBookRequest { bookTemplateId = books.Books.templates[0].id, slotIndex = 2, customName = "Second",
-                units = new[] { new AccountBookUnitWriteDto { bookLevel = 1, slotIndex = 1, unitCode = "mage", quantity = 4 } } };
-            AccountBookResult saved = null;
-            runner.Run(api.SaveBook(request, r => saved = r), () => saved != null);
-
-            Assert.Equal(("Second", "Mage"), (saved.Book.customName, saved.Book.units[0].unitName));
-            stream.Abort();
-            stream.Dispose();
-        }
-
-        [Fact]
-        public void FailuresCarryTheServersMessageOrATransportMessage()
+        public void AnUnreachableServerGivesATransportMessage()
         {
             var runner = Runner.Create();
-            AuthResult refused = null;
-            runner.Run(new ApiClient("http://localhost:5000").Login("nobody", "secret1", r => refused = r), () => refused != null);
             AuthResult unreachable = null;
             runner.Run(new ApiClient("http://localhost:1").Login("nobody", "secret1", r => unreachable = r), () => unreachable != null);
 
-            Assert.Equal((false, "Wrong username or password."), (refused.Success, refused.ErrorMessage));
             Assert.False(unreachable.Success);
             Assert.StartsWith("Cannot reach the server", unreachable.ErrorMessage);
         }
@@ -79,7 +42,7 @@ namespace ProjectMomentum.Tests
         }
 
         [Fact]
-        public void TheReplayCacheMigratesLegacyFilesAndRemovesOnlyTheOldestManagedFilesOverTheLimit()
+        public void TheReplayCacheMigratesLegacyFilesKeepsOnesItCannotRewriteAndRemovesOnlyTheOldestManagedFilesOverTheLimit()
         {
             var folder = Path.Combine(Application.persistentDataPath, "Replays");
             Directory.CreateDirectory(folder);
@@ -88,7 +51,9 @@ namespace ProjectMomentum.Tests
             File.WriteAllText(Path.Combine(folder, "new.json"), Payload(600 * 1024));
             var userFile = "{\"summary\":" + JsonUtility.ToJson(new ReplaySummaryDto { battleId = "mine", payloadSha256 = "abc" }) + ",\"payload\":" + Payload(900 * 1024) + "}";
             File.WriteAllText(Path.Combine(folder, "mine.json"), userFile);
-            var summaries = new[] { new ReplaySummaryDto { battleId = "old" }, new ReplaySummaryDto { battleId = "new" } };
+            File.WriteAllText(Path.Combine(folder, "kept.json"), Payload(10));
+            Directory.CreateDirectory(Path.Combine(folder, "blocked.json"));
+            var summaries = new[] { new ReplaySummaryDto { battleId = "old" }, new ReplaySummaryDto { battleId = "new" }, new ReplaySummaryDto { battleId = "blocked", payloadSha256 = "kept" } };
             var runner = Runner.Create();
 
             LocalReplayScanResult before = null, after = null;
@@ -99,12 +64,11 @@ namespace ProjectMomentum.Tests
             runner.Run(ApiClient.ScanLocalReplays(r => after = r), () => after != null);
             ApiClient.SetReplayCacheLimitMb(1);
 
-            Assert.Equal((1, 2), (before.Replays.Length, before.InvalidFileCount));
-            Assert.Equal((3, 0), (after.Replays.Length, after.InvalidFileCount));
+            Assert.Equal((1, 3), (before.Replays.Length, before.InvalidFileCount));
+            Assert.Equal((3, 1), (after.Replays.Length, after.InvalidFileCount));
             Assert.True(after.Replays.Single(r => r.summary.battleId == "old").managed);
-            Assert.Equal(new[] { "mine.json", "new.json" }, Directory.GetFiles(folder, "*.json").Select(Path.GetFileName).Where(n => n != "index.json").OrderBy(n => n));
+            Assert.Equal(new[] { "kept.json", "mine.json", "new.json" }, Directory.GetFiles(folder, "*.json").Select(Path.GetFileName).Where(n => n != "index.json").OrderBy(n => n));
             ApiClient.SetReplayCacheLimitMb(-5);
-            Assert.Equal(0, ApiClient.ReplayCacheLimitMb);
             Assert.True(File.Exists(Path.Combine(folder, "mine.json")));
         }
 

@@ -44,7 +44,7 @@ namespace ProjectMomentum.Tests
         }
 
         [Fact]
-        public void TheFieldMenuCutsCopiesPastesAndSelectsButNeverCopiesAPassword()
+        public void TheFieldMenuCutsCopiesPastesAndSelectsButNeverCopiesAPasswordAndAPastedValueIsApplied()
         {
             BootOnLocalhost();
             Player.Type("Username or email", "alice");
@@ -61,6 +61,17 @@ namespace ProjectMomentum.Tests
 
             Assert.Equal("line one line two".Length, Player.Find("Password", "field").Value.Length);
             Assert.Null(Player.Find("Paste", "button"));
+
+            Player.Click("Options");
+            Player.Click("Game settings");
+            GUIUtility.systemCopyBuffer = "64";
+            var cacheField = Player.Find("Replay cache size (MB)", "field").Target;
+            Player.ClickObject(cacheField, UnityEngine.EventSystems.PointerEventData.InputButton.Right);
+            Player.Click("Select all");
+            Player.ClickObject(cacheField, UnityEngine.EventSystems.PointerEventData.InputButton.Right);
+            Player.Click("Paste");
+            Player.Click("Back");
+            Assert.Equal(64, ApiClient.ReplayCacheLimitMb);
         }
     }
 }

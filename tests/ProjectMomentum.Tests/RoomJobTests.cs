@@ -53,7 +53,7 @@ namespace ProjectMomentum.Tests
         public void PlayersAppearAndGoLiveAndASelectedPlayerEnablesTheRoles()
         {
             EnterRoomAsAliceWithBobOnline();
-            Assert.True(Player.WaitForText("Room - alice"));
+            Assert.True(Player.WaitForText("player(s) online"));
             Assert.False(Player.Find("Attack", "button").Enabled);
 
             BobCalls(bob.EnterRoom);
