@@ -128,9 +128,10 @@ namespace ProjectMomentum.GameServer
                 spellbook.id = battle.Id + "-spellbook-" + player.Id;
                 OpenBookLevel(battle, player.Id, 1);
             }
-            StartRound(battle);
+            var changes = StartRound(battle);
             var dto = battle.Dto();
-            Record(battle, "battle_books_revealed", null, null, battle.Units, null, null);
+            dto.state.resourceChanges = changes;
+            Record(battle, "battle_books_revealed", null, null, battle.Units, null, null, null, null, changes);
             Broadcast(battle, new ServerEvent { type = "battle_books_revealed", battle = dto });
             return new BattleBookSelectionResponse { ready = true, battle = dto };
         }
@@ -139,13 +140,29 @@ namespace ProjectMomentum.GameServer
         {
             var unit = new BattleUnitDto
             {
-                id = battle.Id + "-u" + ++nextId, battleId = battle.Id, ownerId = ownerId, unitType = template.code, cellIndex = cellIndex,
-                health = template.hp, maxHealth = template.hp, speed = template.speed, minDamage = template.minDamage, maxDamage = template.maxDamage,
-                spriteKey = template.spriteKey, healthGain = template.healthGain, manaGain = template.manaGain, aetherCost = template.aetherCost,
-                tags = template.tags, skills = template.skills, passives = template.passives, activeBuffs = Array.Empty<ActiveBuffDto>(), displayState = string.Empty
+                id = battle.Id + "-u" + ++nextId, battleId = battle.Id, ownerId = ownerId, cellIndex = cellIndex,
+                activeBuffs = Array.Empty<ActiveBuffDto>(), displayState = string.Empty
             };
+            ApplyTemplate(unit, template);
             battle.Units.Add(unit);
             return unit;
+        }
+
+        /// <summary>A unit takes a template's type, stats and skills, at full health.</summary>
+        private static void ApplyTemplate(BattleUnitDto unit, UnitTemplateDto template)
+        {
+            unit.unitType = template.code;
+            unit.health = unit.maxHealth = template.hp;
+            unit.speed = template.speed;
+            unit.minDamage = template.minDamage;
+            unit.maxDamage = template.maxDamage;
+            unit.spriteKey = template.spriteKey;
+            unit.healthGain = template.healthGain;
+            unit.manaGain = template.manaGain;
+            unit.aetherCost = template.aetherCost;
+            unit.tags = template.tags;
+            unit.skills = template.skills;
+            unit.passives = template.passives;
         }
 
         private static void OpenBookLevel(Battle battle, string ownerId, int level)
@@ -157,6 +174,8 @@ namespace ProjectMomentum.GameServer
         }
 
         private static bool IsSpellbook(BattleUnitDto unit) => unit.unitType == "spellbook";
+
+        private static bool IsDispellableDebuff(ActiveBuffDto active) => active.buff.isDebuff && active.buff.isDispellable;
 
         /// <summary>
         /// A round gives every player its spellbook's and living units' gains, then queues the
@@ -255,23 +274,27 @@ namespace ProjectMomentum.GameServer
             if (entry == null || entry.remaining <= 0) throw Fail(409, "No summons of that unit remain in this book.");
             if (request.cellIndex < 1 || request.cellIndex > 9) throw Fail(400, "Summoning can target only a cell on your side.");
             var here = battle.Units.Where(u => u.ownerId == account.Id && u.cellIndex == request.cellIndex).ToList();
-            if (here.Any(u => u.health > 0)) throw Fail(409, "That cell is taken.");
             var template = Template(request.unitType);
+            // A living unit of a type the summoned one upgrades from becomes that type in place.
+            var upgraded = here.FirstOrDefault(u => u.health > 0 && (template.upgradesFrom ?? Array.Empty<string>()).Contains(u.unitType));
+            if (upgraded == null && here.Any(u => u.health > 0)) throw Fail(409, "That cell is taken.");
             var resources = battle.Resources[account.Id];
             if (resources.aether < template.aetherCost) throw Fail(409, "Not enough aether. Requires " + template.aetherCost + ".");
             if (resources.health <= template.hp) throw Fail(409, "Not enough health to summon that unit.");
-            var corpse = here.FirstOrDefault();
+            var corpse = upgraded == null ? here.FirstOrDefault() : null;
             if (corpse != null) battle.Units.Remove(corpse);
             entry.remaining--;
             resources.aether -= template.aetherCost;
             ChangeHealth(battle, account.Id, -template.hp);
-            var unit = NewUnit(battle, template, account.Id, request.cellIndex);
+            if (upgraded != null) ApplyTemplate(upgraded, template);
+            var unit = upgraded ?? NewUnit(battle, template, account.Id, request.cellIndex);
+            var type = upgraded != null ? "battle_unit_upgraded" : "battle_unit_summoned";
             var changes = new List<ResourceChangeDto> { new ResourceChangeDto { ownerId = account.Id, resource = "health", amount = -template.hp, reason = "summon" } };
             if (template.aetherCost > 0) changes.Add(new ResourceChangeDto { ownerId = account.Id, resource = "aether", amount = -template.aetherCost, reason = "summon" });
             var spellbook = battle.Units.First(u => IsSpellbook(u) && u.ownerId == account.Id);
             var state = battle.State(changes.ToArray());
-            Record(battle, "battle_unit_summoned", spellbook.id, new[] { unit.id }, new[] { unit, spellbook }, corpse?.id, null, null, null, changes.ToArray());
-            Broadcast(battle, new ServerEvent { type = "battle_unit_summoned", unit = unit, removedUnitId = corpse?.id, updatedUnits = new[] { spellbook }, battleState = state });
+            Record(battle, type, spellbook.id, new[] { unit.id }, new[] { unit, spellbook }, corpse?.id, null, null, null, changes.ToArray());
+            Broadcast(battle, new ServerEvent { type = type, unit = unit, removedUnitId = corpse?.id, updatedUnits = new[] { spellbook }, battleState = state });
             EndIfDefeated(battle);
             return new object();
         }
@@ -310,11 +333,33 @@ namespace ProjectMomentum.GameServer
             var target = battle.Units.Where(u => u.ownerId == request.targetOwnerId && u.cellIndex == request.targetCellIndex).OrderByDescending(u => u.health).FirstOrDefault();
             var effects = new List<ReplayUnitEffectDto>();
             string removed = null;
+            int restored = 0;
             var targets = new List<BattleUnitDto>();
             switch (skill.attackType)
             {
                 case "self":
                     targets.Add(active);
+                    if (skill.healAmount > 0)
+                    {
+                        int before = active.health;
+                        active.health = Math.Min(active.maxHealth, active.health + skill.healAmount);
+                        effects.Add(new ReplayUnitEffectDto { unitId = active.id, sourceUnitId = active.id, healthDelta = active.health - before });
+                    }
+                    break;
+                case "cleanse":
+                    const string cleanseTarget = "Select a friendly cell whose area contains at least one debuffed living combatant.";
+                    if (target == null || target.ownerId != account.Id || target.health <= 0 || IsSpellbook(target)) throw Fail(400, cleanseTarget);
+                    var cleansed = battle.Units.Where(u => u.ownerId == account.Id && u.health > 0 && !IsSpellbook(u)
+                        && (u == target || Adjacent(u.cellIndex, target.cellIndex)) && u.activeBuffs.Any(IsDispellableDebuff)).ToList();
+                    if (cleansed.Count == 0) throw Fail(400, cleanseTarget);
+                    foreach (var unit in cleansed)
+                    {
+                        unit.activeBuffs = unit.activeBuffs.Where(b => !IsDispellableDebuff(b)).ToArray();
+                        Changed(changed, unit);
+                    }
+                    // The target leads the list, so the circle is drawn on it.
+                    targets.Add(target);
+                    targets.AddRange(cleansed.Where(u => u != target));
                     break;
                 case "move":
                     if (target == null || target.ownerId != account.Id || target.health <= 0 || IsSpellbook(target)) throw Fail(400, "Select a cell containing one of your living combatants.");
@@ -337,7 +382,12 @@ namespace ProjectMomentum.GameServer
                         if (enemyCorpse) resources.mana -= 50 - skill.manaCost;
                         Changed(changed, NewUnit(battle, Template("skeleton"), account.Id, cell));
                     }
-                    else ChangeHealth(battle, account.Id, skill.healAmount);
+                    else
+                    {
+                        // Rest in peace restores half an own corpse's health, a quarter of an enemy's.
+                        restored = target.ownerId == account.Id ? target.maxHealth / 2 : target.maxHealth / 4;
+                        ChangeHealth(battle, account.Id, restored);
+                    }
                     battle.Units.Remove(target);
                     removed = target.id;
                     targets.Add(target);
@@ -381,7 +431,7 @@ namespace ProjectMomentum.GameServer
             resources.aether += skill.aetherGain - skill.aetherCost;
             var spent = new List<ResourceChangeDto>();
             if (skill.manaCost > 0) spent.Add(new ResourceChangeDto { ownerId = account.Id, resource = "mana", amount = -skill.manaCost, reason = "skill" });
-            if (skill.code == "rest_in_peace") spent.Add(new ResourceChangeDto { ownerId = account.Id, resource = "health", amount = skill.healAmount, reason = "skill" });
+            if (skill.code == "rest_in_peace") spent.Add(new ResourceChangeDto { ownerId = account.Id, resource = "health", amount = restored, reason = "skill" });
             var resolved = skill.attackType == "move" ? null : targets.ToArray();
             if (EndIfDefeated(battle, () => Resolve(battle, "battle_skill_resolved", active, skill.code, changed, resolved, removed, spent.ToArray(), effects))) return new object();
             var roundChanges = skill.attackType == "move" ? null : NextTurn(battle, changed);

@@ -13,6 +13,7 @@ namespace ProjectMomentum.Tests
             StartBattleWithOpenBooks();
 
             Assert.True(Player.HasText("alice opens Tome of Valor."));
+            Assert.True(Player.HasText("alice gained"));
             Assert.True(Player.HasText("ROUND 1"));
             Assert.True(Player.HasText("Your turn"));
             Assert.Equal(2, Player.Items().Count(i => i.Label == "500"));
@@ -294,11 +295,7 @@ namespace ProjectMomentum.Tests
                 new AccountBookUnitWriteDto { bookLevel = 1, slotIndex = 1, unitCode = "soldier", quantity = 1 },
                 new AccountBookUnitWriteDto { bookLevel = 1, slotIndex = 2, unitCode = "necromancer", quantity = 1 }
             } };
-            StartBattleWithOpenBooks(alice =>
-            {
-                AccountBookResult saved = null;
-                Runner.Create().Run(alice.SaveBook(book, r => saved = r), () => saved != null);
-            }, "Bones");
+            StartBattleWithSavedBook(book);
             Summon(1, 8, "alice summoned Soldier.");
             Player.Press("space");
             BobSpellbookTurn();
@@ -336,6 +333,73 @@ namespace ProjectMomentum.Tests
 
             WaitForLog("Necromancer animated Soldier as Skeleton.");
             Assert.Empty(World.Errors);
+        }
+
+        [Fact]
+        public void ASoldierUpgradesInPlaceAndTheSaintessCleansesItsBrainRot()
+        {
+            var book = new SaveAccountBookRequest { bookTemplateId = 1, slotIndex = 2, customName = "Saints", units = new[]
+            {
+                new AccountBookUnitWriteDto { bookLevel = 1, slotIndex = 1, unitCode = "soldier", quantity = 1 },
+                new AccountBookUnitWriteDto { bookLevel = 1, slotIndex = 2, unitCode = "armored_soldier", quantity = 1 },
+                new AccountBookUnitWriteDto { bookLevel = 2, slotIndex = 1, unitCode = "saintess", quantity = 1 }
+            } };
+            StartBattleWithSavedBook(book);
+            Summon(1, 1, "alice summoned Soldier.");
+            Summon(2, 1, "alice upgraded Soldier to Armored Soldier.");
+            Player.Press("space");
+            BobSpellbookTurn();
+            Assert.True(BobCall<ApiResult>(done => Bob.SummonUnit(7, "archer", 4, done)).Success);
+            BobActs("skip");
+
+            // Alice opens level 2 in round 2 and can pay for the saintess in round 5, when the
+            // archer rots the armored soldier beside her cell.
+            for (int round = 2; round <= 5; round++)
+            {
+                AwaitTurn(round, BobId, false);
+                if (round == 5) BobActs("brain_rot", AliceId, 1);
+                else BobActs("skip");
+                AwaitTurn(round, AliceId, false);
+                Player.Press("space");
+                AwaitTurn(round, AliceId, true);
+                if (round == 2)
+                {
+                    Player.Press("f");
+                    Assert.True(Player.WaitForText("Book upgraded to level 2."));
+                }
+                if (round == 5) Summon(1, 2, "alice summoned Saintess.");
+                Player.Press("space");
+                AwaitTurn(round, BobId, true);
+                BobActs("skip");
+            }
+            AwaitTurn(6, BobId, false);
+            BobActs("skip");
+            AwaitTurn(6, AliceId, false);
+            var grid = Grid(false);
+            Player.Point(grid.gameObject, grid.GetCellCenter(1) - grid.rectTransform.rect.center);
+            Assert.NotNull(Player.Object("Buff brain_rot"));
+
+            Player.Press("a");
+            ClickCell(false, 1);
+
+            WaitForLog("Saintess used Cleansing Circle.");
+            Player.Point(grid.gameObject, grid.GetCellCenter(5) - grid.rectTransform.rect.center);
+            Player.Point(grid.gameObject, grid.GetCellCenter(1) - grid.rectTransform.rect.center);
+            Assert.Throws<System.ArgumentException>(() => Player.Object("Buff brain_rot"));
+        }
+
+        /// <summary>Alice saves the book, then opens it against bob's first book.</summary>
+        private void StartBattleWithSavedBook(SaveAccountBookRequest book) => StartBattleWithOpenBooks(alice =>
+        {
+            AccountBookResult saved = null;
+            Runner.Create().Run(alice.SaveBook(book, r => saved = r), () => saved != null);
+        }, book.customName);
+
+        /// <summary>Waits until that owner's spellbook, or else one of its units, is active in the round.</summary>
+        private void AwaitTurn(int round, string ownerId, bool spellbook)
+        {
+            Assert.True(Player.WaitUntil(() => BobState.round == round && BobState.activeOwnerId == ownerId && BobState.activeUnitId.Contains("spellbook") == spellbook));
+            Player.Wait(0.2f);
         }
     }
 }
