@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using ProjectMomentum.Client;
-using ProjectMomentum.Player;
 using UnityEngine;
 using Xunit;
 
