@@ -341,11 +341,7 @@ namespace UnityEngine.UI
         }
 
 
-        public override void Select()
-        {
-            base.Select();
-            ActivateInputField();
-        }
+        public override void Select() => ActivateInputField();
 
         internal void EndEdit()
         {
