@@ -215,9 +215,10 @@ namespace ProjectMomentum.GameServer
 
         /// <summary>
         /// Passes to the next living unit in the queue. Brain rot hurts a unit as its turn
-        /// starts; a stunned unit loses its turn. Buffs count down at the end of their unit's turn.
+        /// starts, recorded as an effect with no source; a stunned unit loses its turn. Buffs count
+        /// down at the end of their unit's turn.
         /// </summary>
-        private static ResourceChangeDto[] NextTurn(Battle battle, List<BattleUnitDto> changed)
+        private static ResourceChangeDto[] NextTurn(Battle battle, List<BattleUnitDto> changed, List<ReplayUnitEffectDto> effects)
         {
             var ending = battle.Active;
             if (ending != null) CountDownBuffs(ending, changed);
@@ -230,7 +231,9 @@ namespace ProjectMomentum.GameServer
                 if (next == null || next.health <= 0) continue;
                 foreach (var rot in next.activeBuffs.Where(b => b.buff.turnDamage > 0).ToList())
                 {
+                    int before = next.health;
                     next.health = Math.Max(0, next.health - rot.buff.turnDamage);
+                    effects.Add(new ReplayUnitEffectDto { unitId = next.id, healthDelta = next.health - before, defeated = before > 0 && next.health <= 0 });
                     Changed(changed, next);
                 }
                 if (next.health <= 0) continue;
@@ -307,8 +310,9 @@ namespace ProjectMomentum.GameServer
             var changed = new List<BattleUnitDto>();
             if (request.action == "skip")
             {
-                var changes = NextTurn(battle, changed);
-                Resolve(battle, "battle_state_changed", null, null, changed, null, null, changes);
+                var rotted = new List<ReplayUnitEffectDto>();
+                var changes = NextTurn(battle, changed, rotted);
+                Resolve(battle, "battle_state_changed", null, null, changed, null, null, changes, rotted);
                 return new object();
             }
             if (request.action == "upgrade_book")
@@ -434,7 +438,7 @@ namespace ProjectMomentum.GameServer
             if (skill.code == "rest_in_peace") spent.Add(new ResourceChangeDto { ownerId = account.Id, resource = "health", amount = restored, reason = "skill" });
             var resolved = skill.attackType == "move" ? null : targets.ToArray();
             if (EndIfDefeated(battle, () => Resolve(battle, "battle_skill_resolved", active, skill.code, changed, resolved, removed, spent.ToArray(), effects))) return new object();
-            var roundChanges = skill.attackType == "move" ? null : NextTurn(battle, changed);
+            var roundChanges = skill.attackType == "move" ? null : NextTurn(battle, changed, effects);
             Resolve(battle, skill.attackType == "move" ? "battle_state_changed" : "battle_skill_resolved", active, skill.code, changed, resolved, removed,
                 spent.Concat(roundChanges ?? Array.Empty<ResourceChangeDto>()).ToArray(), effects);
             return new object();
@@ -467,8 +471,9 @@ namespace ProjectMomentum.GameServer
             if (battle.Revealed && DateTime.UtcNow - battle.TurnStarted >= TimeSpan.FromSeconds(Battle.TurnSeconds - 2))
             {
                 var changed = new List<BattleUnitDto>();
-                var changes = NextTurn(battle, changed);
-                Resolve(battle, "battle_state_changed", null, null, changed, null, null, changes);
+                var rotted = new List<ReplayUnitEffectDto>();
+                var changes = NextTurn(battle, changed, rotted);
+                Resolve(battle, "battle_state_changed", null, null, changed, null, null, changes, rotted);
             }
             return new object();
         }
