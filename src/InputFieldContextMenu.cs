@@ -22,6 +22,7 @@ namespace ProjectMomentum.Client{
         float pointerDownTime;
         Vector2 pointerDownPosition;
         int selectionStart,selectionEnd;
+        string capturedText=string.Empty;
 
         void Awake(){input=GetComponent<InputField>();}
         void Update()
@@ -51,8 +52,9 @@ namespace ProjectMomentum.Client{
         public void ShowMenu(Vector2 screenPosition,bool mobilePlacement)
         {
             if(!EnsureInput()||!input.IsActive()||!input.interactable)return;
-            // The selection is read before anything else, because clicking the overlay or the
-            // buttons can move focus and change the field's own selection.
+            // The text and selection are read before anything else, because clicking the overlay or
+            // the buttons can move focus and change the field's own selection and text (onEndEdit
+            // may rewrite it), so Cut, Copy and Paste act on what the menu opened on.
             CaptureSelection();
             // Any open menu, on this field or another, is destroyed first so that only one overlay
             // exists at a time.
@@ -84,14 +86,14 @@ namespace ProjectMomentum.Client{
             // These checks repeat the ones used for button state because this method is public and
             // can be called with no menu open.
             if(!EnsureInput()||input.readOnly||IsProtectedText()||selectionEnd<=selectionStart)return;
-            GUIUtility.systemCopyBuffer=input.text.Substring(selectionStart,selectionEnd-selectionStart);
+            GUIUtility.systemCopyBuffer=capturedText.Substring(selectionStart,selectionEnd-selectionStart);
             ReplaceSelection(string.Empty);
         }
 
         public void CopySelection()
         {
             if(!EnsureInput()||IsProtectedText()||selectionEnd<=selectionStart)return;
-            GUIUtility.systemCopyBuffer=input.text.Substring(selectionStart,selectionEnd-selectionStart);
+            GUIUtility.systemCopyBuffer=capturedText.Substring(selectionStart,selectionEnd-selectionStart);
             RestoreSelection(selectionStart,selectionEnd);
             CloseActiveMenu();
         }
@@ -100,7 +102,7 @@ namespace ProjectMomentum.Client{
         public void SelectAll()
         {
             if(!EnsureInput())return;
-            selectionStart=0;selectionEnd=input.text.Length;RestoreSelection(selectionStart,selectionEnd);CloseActiveMenu();
+            capturedText=input.text??string.Empty;selectionStart=0;selectionEnd=capturedText.Length;RestoreSelection(selectionStart,selectionEnd);CloseActiveMenu();
         }
 
         public static void DismissActiveMenu(){CloseActiveMenu();}
@@ -109,7 +111,8 @@ namespace ProjectMomentum.Client{
         {
             // A null text counts as length 0, and anchor and focus are clamped to the text, so the
             // Substring calls below stay in range.
-            int length=input.text?.Length??0;
+            capturedText=input.text??string.Empty;
+            int length=capturedText.Length;
             int anchor=Mathf.Clamp(input.selectionAnchorPosition,0,length);
             int focus=Mathf.Clamp(input.selectionFocusPosition,0,length);
             selectionStart=Mathf.Min(anchor,focus);
@@ -118,7 +121,7 @@ namespace ProjectMomentum.Client{
 
         void ReplaceSelection(string replacement)
         {
-            string text=input.text??string.Empty;
+            string text=capturedText;
             int start=Mathf.Clamp(selectionStart,0,text.Length);
             int end=Mathf.Clamp(selectionEnd,start,text.Length);
             replacement=replacement??string.Empty;
@@ -134,6 +137,7 @@ namespace ProjectMomentum.Client{
             // past the end of a shorter new string.
             input.caretPosition=start;input.selectionAnchorPosition=start;input.selectionFocusPosition=start;
             input.text=text.Substring(0,start)+replacement+text.Substring(end);
+            capturedText=input.text??string.Empty;
             int caret=start+replacement.Length;
             selectionStart=caret;selectionEnd=caret;
             RestoreSelection(caret,caret);

@@ -72,6 +72,18 @@ namespace ProjectMomentum.Tests
             Player.Click("Paste");
             Player.Click("Back");
             Assert.Equal(64, ApiClient.ReplayCacheLimitMb);
+
+            Player.Click("Game settings");
+            cacheField = Player.Find("Replay cache size (MB)", "field").Target;
+            Player.ClickObject(cacheField, UnityEngine.EventSystems.PointerEventData.InputButton.Right);
+            Player.Click("Select all");
+            Player.ClickObject(cacheField, UnityEngine.EventSystems.PointerEventData.InputButton.Right);
+            Player.Click("Cut");
+            Player.ClickObject(cacheField, UnityEngine.EventSystems.PointerEventData.InputButton.Right);
+            Player.Click("Paste");
+            Assert.Equal("64", Player.Find("Replay cache size (MB)", "field").Value);
+            Player.Click("Back");
+            Assert.Equal(64, ApiClient.ReplayCacheLimitMb);
         }
     }
 }
