@@ -144,8 +144,8 @@ namespace ProjectMomentum.Client
         public void OnPointerMove(PointerEventData eventData)
         {
             // Points that don't map onto the rect plane leave hover unchanged rather than clearing
-            // it.
-            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(rectTransform, eventData.position, eventData.pressEventCamera, out var localPoint))
+            // it. A hover has no press, so the point maps through the camera the pointer entered by.
+            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(rectTransform, eventData.position, eventData.enterEventCamera, out var localPoint))
             {
                 return;
             }

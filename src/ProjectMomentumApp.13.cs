@@ -186,14 +186,13 @@ namespace ProjectMomentum.Client
             // falls back to the first Idle frame.
             if (!TryGetUnitAnimationRow(unitType, animation, sheet.GetLength(0), out var row))
             {
-                if (animation == UnitAnimation.Cast || animation == UnitAnimation.Summon)
+                // Idle itself returns nothing too, so a sheet without a valid Idle row ends the
+                // fallback instead of recursing forever.
+                if (animation == UnitAnimation.Cast || animation == UnitAnimation.Summon || animation == UnitAnimation.Idle)
                 {
                     return new Sprite[0];
                 }
 
-                // This recursion ends because Idle is never Cast or Summon; if Idle is missing
-                // too, it recurses again with Idle and only stops if a row is found, so every row
-                // table used must hold a valid Idle row.
                 return GetFramesFromSheet(sheet, unitType, UnitAnimation.Idle, true);
             }
 

@@ -117,12 +117,12 @@ namespace ProjectMomentum.Client {
                 battleResultPlayerNames[playerIndex] = CreateText(column.transform, string.Empty, 22,
                     TextAnchor.MiddleCenter, GothicIvory);
                 SetChildRect(battleResultPlayerNames[playerIndex].rectTransform, 0f, 194f, 450f, 36f);
-                // Unlike the fresh build, the resource block here is not passed to
-                // ConfigureResourceAmountBlock or given empty lines.
                 var resourcesObject = new GameObject("Resources", typeof(RectTransform));
                 resourcesObject.transform.SetParent(column.transform, false);
                 battleResultResourceBlocks[playerIndex] = resourcesObject.AddComponent<ResourceAmountBlock>();
                 SetChildRect(resourcesObject.GetComponent<RectTransform>(), 0f, 122f, 460f, 52f);
+                ConfigureResourceAmountBlock(battleResultResourceBlocks[playerIndex], 14);
+                battleResultResourceBlocks[playerIndex].SetLines(Array.Empty<ResourceAmountLine>());
                 CreateBattleStatisticsHeader(column.transform, "UNIT TYPE", -145f, 170f, TextAnchor.MiddleLeft);
                 CreateBattleStatisticsHeader(column.transform, "DEALT", -25f, 70f, TextAnchor.MiddleCenter);
                 CreateBattleStatisticsHeader(column.transform, "TAKEN", 55f, 70f, TextAnchor.MiddleCenter);
@@ -478,9 +478,7 @@ namespace ProjectMomentum.Client {
             AddGothicFrame(unitStatsPanel, true);
             unitStatsPanel.GetComponent<Image>().raycastTarget = false;
             SetChildRect(unitStatsPanel.GetComponent<RectTransform>(), 0f, 0f, 600f, 260f);
-            // The font size is BookLevelUnitCapacity; that constant sets how big the stats text
-            // is.
-            unitStatsText = CreateText(unitStatsPanel.transform, string.Empty, BookLevelUnitCapacity,
+            unitStatsText = CreateText(unitStatsPanel.transform, string.Empty, 20,
                 TextAnchor.UpperLeft, GothicIvory);
             unitStatsText.raycastTarget = false;
             // Text that does not fit the 76-high top strip is cut off, which keeps it out of the

@@ -21,7 +21,7 @@ namespace ProjectMomentum.Client
             // targets beneath it or causes flicker by stealing hover.
             skillTooltipPanel.GetComponent<Image>().raycastTarget = false;
             SetChildRect(skillTooltipPanel.GetComponent<RectTransform>(), 0, 0, 600, 300);
-            skillTooltipText = CreateText(skillTooltipPanel.transform, string.Empty, BookLevelUnitCapacity, TextAnchor.UpperLeft, GothicIvory);
+            skillTooltipText = CreateText(skillTooltipPanel.transform, string.Empty, 20, TextAnchor.UpperLeft, GothicIvory);
             skillTooltipText.raycastTarget = false;
             // Long descriptions are truncated so they can't run into the resource block placed 220
             // units down.
@@ -45,8 +45,10 @@ namespace ProjectMomentum.Client
 
         static void AddPopupTextShadow(Text text)
         {
-            // The existing Shadow is reused, so calling this twice doesn't stack shadows.
-            var shadow = text.gameObject.GetComponent<Shadow>() ?? text.gameObject.AddComponent<Shadow>();
+            // The existing Shadow is reused, so calling this twice doesn't stack shadows. Unity's
+            // own null check is used, since ?? would take the editor's placeholder for a missing one.
+            var shadow = text.gameObject.GetComponent<Shadow>();
+            if (shadow == null) shadow = text.gameObject.AddComponent<Shadow>();
             shadow.effectColor = new Color32(0, 0, 0, 225);
             shadow.effectDistance = new Vector2(2, -2);
             shadow.useGraphicAlpha = true;

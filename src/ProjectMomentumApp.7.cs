@@ -168,7 +168,7 @@ namespace ProjectMomentum.Client
             constructorLevelTotals = new Text[3];
 
             BookTemplateDto template = GetEditingTemplate();
-            bookTemplateText = CreateText(bookConstructorContent, template == null ? "No templates available" : template.name, BookLevelUnitCapacity, TextAnchor.MiddleCenter, GothicIvory);
+            bookTemplateText = CreateText(bookConstructorContent, template == null ? "No templates available" : template.name, 20, TextAnchor.MiddleCenter, GothicIvory);
             bookTemplateText.font = titleFont;
             bookTemplateText.fontStyle = FontStyle.Bold;
             SetChildRect(bookTemplateText.rectTransform, 0f, 178f, 360f, 34f);

@@ -361,10 +361,11 @@ namespace ProjectMomentum.Client
         {
             CloseEventStream();
             // The server is told to log out only when a token is held. The result callback is
-            // empty because the app is closing and nothing remains to update.
+            // empty because the app is closing and nothing remains to update. No coroutine can
+            // start on an object being destroyed, so the request is sent by the first step alone.
             if (!string.IsNullOrEmpty(authToken))
             {
-                StartCoroutine(apiClient.Logout(authToken, _ => { }));
+                apiClient.Logout(authToken, _ => { }).MoveNext();
             }
         }
 

@@ -402,6 +402,9 @@ namespace UnityEngine
             if (o is Transform t) o = t.gameObject;
             if (o is GameObject go)
             {
+                // As in Unity, the object is deactivated first, so OnDestroy runs on an inactive
+                // object and can start no coroutine.
+                go.SetActive(false);
                 foreach (var child in go.transform.Walk().Reverse().ToList())
                 {
                     foreach (var c in child.gameObject.components.ToList()) DestroyComponent(c, sendMessages);

@@ -98,6 +98,7 @@ namespace UnityEngine.EventSystems
         public InputButton button { get; set; }
         public int pointerId { get; set; } = -1;
         public Camera pressEventCamera => null;
+        public Camera enterEventCamera => null;
     }
 
     public sealed class EventSystem : UIBehaviour

@@ -127,20 +127,28 @@ namespace ProjectMomentum.Tests
         }
 
         [Fact]
-        public void LogOutReturnsToLoginAndEndsTheSessionWhileExitStopsThePlayer()
+        public void LogOutAndClosingTheAppEndTheSessionWhileExitStopsThePlayer()
         {
             CreateAccount("alice", "secret1");
             var bob = CreateAccount("bob", "secret1");
-            BootOnLocalhost();
-            LogInPastReleaseNotes("alice");
-            Player.Click("Log out");
-            Assert.True(Player.WaitUntil(() => Player.Find("Login", "button") != null));
-            Assert.True(Player.WaitUntil(() =>
+            bool OnlyBobOnline() => Player.WaitUntil(() =>
             {
                 LobbyResult lobby = null;
                 Runner.Create().Run(bob.GetRoomUsers(result => lobby = result), () => lobby != null);
                 return lobby.Lobby.onlinePlayerCount == 1;
-            }));
+            });
+            BootOnLocalhost();
+            LogInPastReleaseNotes("alice");
+            Player.Click("Log out");
+            Assert.True(Player.WaitUntil(() => Player.Find("Login", "button") != null));
+            Assert.True(OnlyBobOnline());
+
+            LogIn("alice", "secret1");
+            Assert.True(Player.WaitForText("MAIN MENU - ALICE"));
+            Player.Detach();
+            World.Reset();
+            Player = Driver.Boot();
+            Assert.True(OnlyBobOnline());
 
             Player.Click("Exit");
 
