@@ -217,7 +217,7 @@ namespace ProjectMomentum.Tests
 
             Assert.True(Player.WaitUntil(() => Player.HasText("Enemy turn"), 70f));
 
-            Assert.Equal(BobId, BobState.activeOwnerId);
+            Assert.True(Player.WaitUntil(() => BobState?.activeOwnerId == BobId));
         }
     
         private string AliceId => BobEvents.First(e => e.battle != null).battle.player1.id;

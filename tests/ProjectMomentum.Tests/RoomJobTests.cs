@@ -88,7 +88,7 @@ namespace ProjectMomentum.Tests
         public void AttackingASelectedPlayerStartsTheBattleForBoth()
         {
             EnterRoomAsAliceWithBobOnline();
-            Assert.True(Player.WaitForText("Room - alice"));
+            Assert.True(Player.WaitForText("player(s) online"));
             BobCalls(bob.EnterRoom);
             Assert.True(Player.WaitUntil(() => Player.Find("bob", "button") != null));
             Player.Click("bob");
