@@ -209,7 +209,7 @@ namespace ProjectMomentum.Client{
             rect.anchoredPosition=new Vector2(0,-MenuPadding-index*MenuItemHeight);
             rect.sizeDelta=new Vector2(0,MenuItemHeight-1f);
             Image image=item.GetComponent<Image>();
-            image.color=index%2==0?(Color)new Color32(51,42,38,255):new Color32(42,34,32,255);
+            image.color=index%2==0?new Color32(51,42,38,255):new Color32(42,34,32,255);
             Button button=item.GetComponent<Button>();
             button.targetGraphic=image;button.interactable=interactable;button.colors=CreateButtonColors(image.color);
             button.navigation=new Navigation{mode=Navigation.Mode.None};

@@ -68,7 +68,7 @@ namespace ProjectMomentum.Client
 
             SaveAccountBookRequest request = new SaveAccountBookRequest
             {
-                bookId = editingBook != null ? editingBook.id : (string)null,
+                bookId = editingBook != null ? editingBook.id : null,
                 bookTemplateId = template.id,
                 slotIndex = editingBookSlotIndex,
                 customName = customName,

@@ -26,7 +26,7 @@ namespace ProjectMomentum.Client
         /// <summary>
         /// Seconds per unit sprite frame, about 12 frames per second.
         /// </summary>
-        private const float UnitAnimationFrameDuration = 0.083333336f;
+        private const float UnitAnimationFrameDuration = 1f / 12f;
         /// <summary>
         /// Milliseconds each frame is held during cinematic replay playback.
         /// </summary>
