@@ -300,7 +300,7 @@ namespace ProjectMomentum.Client
             usersScroll.scrollSensitivity = 48f;
             BuildChatWindow();
 
-            battleButton = CreateButton(roomPanel.transform, "Attack", -500, 160, () => StartBattle(false), 330);
+            attackButton = CreateButton(roomPanel.transform, "Attack", -500, 160, () => StartBattle(false), 330);
             defendButton = CreateButton(roomPanel.transform, "Defend", -500, 160, () => StartBattle(true), 510);
             // Attack and Defend start disabled and stay that way until something enables them
             // through SetBattleRoleButtonsInteractable.

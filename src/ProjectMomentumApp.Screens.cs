@@ -91,9 +91,9 @@ namespace ProjectMomentum.Client
 
         private void SetBattleRoleButtonsInteractable(bool interactable)
         {
-            if (battleButton != null)
+            if (attackButton != null)
             {
-                battleButton.interactable = interactable;
+                attackButton.interactable = interactable;
             }
             if (defendButton != null)
             {

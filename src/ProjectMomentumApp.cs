@@ -105,7 +105,7 @@ namespace ProjectMomentum.Client
         private RectTransform usersContent;
         private ScrollRect usersScroll;
         private Text roomMessage;
-        private Button battleButton;
+        private Button attackButton;
         private Button defendButton;
         private Text chatText;
         private ScrollRect chatScroll;
