@@ -20,7 +20,7 @@ namespace ProjectMomentum.Client
         /// <summary>
         /// The protocol this client speaks; see FormatServerVersion in the app.
         /// </summary>
-        private const int ProtocolVersion = 2;
+        public const int ProtocolVersion = 2;
         private const int RequestTimeoutSeconds = 15;
         private const string InvalidResponseMessage = "Invalid server response.";
         private const string ReplayCacheLimitPreference = "ProjectMomentum.ReplayCacheLimitMb";

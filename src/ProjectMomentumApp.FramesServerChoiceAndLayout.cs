@@ -639,9 +639,9 @@ namespace ProjectMomentum.Client
             var formatted = version.version;
             // The client speaks protocol 2; any other server protocol is appended so a mismatch is
             // visible, e.g. "1.4 (protocol 3, client 2)".
-            if (version.protocolVersion != 2)
+            if (version.protocolVersion != ApiClient.ProtocolVersion)
             {
-                formatted += " (protocol " + version.protocolVersion + ", client " + 2 + ")";
+                formatted += " (protocol " + version.protocolVersion + ", client " + ApiClient.ProtocolVersion + ")";
             }
 
             return formatted;
