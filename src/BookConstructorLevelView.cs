@@ -92,16 +92,15 @@ namespace ProjectMomentum.Client
          // Cells share the viewport width minus 16-unit gaps, but never shrink below 280, so a
          // narrow viewport overflows sideways rather than squeezing the rows.
          float cellWidth = Mathf.Max(280f, (viewport.rect.width - 16f * (columns - 1)) / columns);
-         // Despite its name, row0 is the column index and row1 is the grid row.
-         int row0 = index % columns;
-         int row1 = index / columns;
+         int columnIndex = index % columns;
+         int gridRowIndex = index / columns;
          float contentWidth = cellWidth * columns + 16f * (columns - 1);
          // Centers the whole grid on the top anchor. For example, with two 300-wide columns,
          // content is 616 wide and the second cell sits at x = -308 + 150 + 316 = 158.
-         float x = -contentWidth * 0.5f + cellWidth * 0.5f + row0 * (cellWidth + 16f);
+         float x = -contentWidth * 0.5f + cellWidth * 0.5f + columnIndex * (cellWidth + 16f);
          // Pivot is at the center, so the half-row offset puts the first row's top edge on the
          // content top.
-         rowRect.anchoredPosition = new Vector2(x, -RowHeight * (row1 + 0.5f));
+         rowRect.anchoredPosition = new Vector2(x, -RowHeight * (gridRowIndex + 0.5f));
          rowRect.sizeDelta = new Vector2(cellWidth, 36f);
 
          // For example, 5 rows in 2 columns need 3 grid rows, which is 126 units of height.
