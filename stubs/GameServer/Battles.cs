@@ -248,6 +248,24 @@ namespace ProjectMomentum.GameServer
             return changes;
         }
 
+        /// <summary>
+        /// Ends a turn. The event of what ended it goes first, with the units as that left them;
+        /// then each brain rot tick of the turn change is its own hit, with no attacker.
+        /// </summary>
+        private static void PassTurn(Battle battle, List<BattleUnitDto> changed, Action<ResourceChangeDto[]> sendEnding)
+        {
+            var ticks = new List<ReplayUnitEffectDto>();
+            var changes = NextTurn(battle, changed, ticks);
+            var rotted = ticks.Select(t => battle.Units.First(u => u.id == t.unitId)).ToList();
+            for (int i = 0; i < ticks.Count; i++) rotted[i].health -= ticks[i].healthDelta;
+            sendEnding(changes);
+            for (int i = 0; i < ticks.Count; i++)
+            {
+                rotted[i].health += ticks[i].healthDelta;
+                Resolve(battle, "battle_unit_damaged", null, null, new List<BattleUnitDto>(), new[] { rotted[i] }, null, null, new List<ReplayUnitEffectDto> { ticks[i] });
+            }
+        }
+
         private static void CountDownBuffs(BattleUnitDto unit, List<BattleUnitDto> changed)
         {
             if (unit.activeBuffs.Length == 0) return;
@@ -310,9 +328,7 @@ namespace ProjectMomentum.GameServer
             var changed = new List<BattleUnitDto>();
             if (request.action == "skip")
             {
-                var rotted = new List<ReplayUnitEffectDto>();
-                var changes = NextTurn(battle, changed, rotted);
-                Resolve(battle, "battle_state_changed", null, null, changed, null, null, changes, rotted);
+                PassTurn(battle, changed, changes => Resolve(battle, "battle_state_changed", null, null, changed, null, null, changes));
                 return new object();
             }
             if (request.action == "upgrade_book")
@@ -438,9 +454,9 @@ namespace ProjectMomentum.GameServer
             if (skill.code == "rest_in_peace") spent.Add(new ResourceChangeDto { ownerId = account.Id, resource = "health", amount = restored, reason = "skill" });
             var resolved = skill.attackType == "move" ? null : targets.ToArray();
             if (EndIfDefeated(battle, () => Resolve(battle, "battle_skill_resolved", active, skill.code, changed, resolved, removed, spent.ToArray(), effects))) return new object();
-            var roundChanges = skill.attackType == "move" ? null : NextTurn(battle, changed, effects);
-            Resolve(battle, skill.attackType == "move" ? "battle_state_changed" : "battle_skill_resolved", active, skill.code, changed, resolved, removed,
-                spent.Concat(roundChanges ?? Array.Empty<ResourceChangeDto>()).ToArray(), effects);
+            if (skill.attackType == "move") Resolve(battle, "battle_state_changed", active, skill.code, changed, resolved, removed, spent.ToArray(), effects);
+            else PassTurn(battle, changed, roundChanges => Resolve(battle, "battle_skill_resolved", active, skill.code, changed, resolved, removed,
+                spent.Concat(roundChanges ?? Array.Empty<ResourceChangeDto>()).ToArray(), effects));
             return new object();
         }
 
@@ -471,9 +487,7 @@ namespace ProjectMomentum.GameServer
             if (battle.Revealed && DateTime.UtcNow - battle.TurnStarted >= TimeSpan.FromSeconds(Battle.TurnSeconds - 2))
             {
                 var changed = new List<BattleUnitDto>();
-                var rotted = new List<ReplayUnitEffectDto>();
-                var changes = NextTurn(battle, changed, rotted);
-                Resolve(battle, "battle_state_changed", null, null, changed, null, null, changes, rotted);
+                PassTurn(battle, changed, changes => Resolve(battle, "battle_state_changed", null, null, changed, null, null, changes));
             }
             return new object();
         }

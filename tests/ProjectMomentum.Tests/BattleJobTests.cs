@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 using ProjectMomentum.Client;
 using UnityEngine;
 using Xunit;
@@ -240,6 +241,7 @@ namespace ProjectMomentum.Tests
             Player.Press("s");
             ClickCell(true, 7);
             WaitForLog("Archer used Brain Rot on Mage (");
+            int rotHit = LoggedDamage("Archer used Brain Rot on Mage");
             Assert.NotNull(Player.Object("Brain Rot VFX"));
             Assert.True(Player.WaitUntil(() => Player.HasText("Your turn")));
             Player.Wait(0.2f);
@@ -248,6 +250,13 @@ namespace ProjectMomentum.Tests
             WaitForLog("Soldier used Shield Bash on Mage (");
 
             Assert.NotNull(Player.Object("Stun VFX"));
+            // The Mage's turn came next: the bash's line tells the hit alone, and the 3-point tick
+            // follows as its own hit.
+            int bashHit = LoggedDamage("Soldier used Shield Bash on Mage");
+            Assert.True(Player.WaitUntil(() => BobEvents.Any(e => e.type == "battle_unit_damaged" && e.unit.health == e.unit.maxHealth - rotHit - bashHit - 3)));
+
+            int LoggedDamage(string line) =>
+                int.Parse(Regex.Match(string.Join("\n", Player.Items().Select(i => i.Label)), Regex.Escape(line) + @" \((\d+) damage\)").Groups[1].Value);
         }
 
         [Fact]
