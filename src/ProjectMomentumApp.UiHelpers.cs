@@ -532,9 +532,12 @@ namespace ProjectMomentum.Client
             battleResultPlayerNames = view.ResultPlayerNames;
             battleResultResourceBlocks = view.ResultResourceBlocks;
             battleResultUnitContents = view.ResultUnitContents;
-            foreach (ResourceAmountBlock block in battleResultResourceBlocks)
+            foreach (ResourceAmountBlock block in battleResultResourceBlocks ?? Array.Empty<ResourceAmountBlock>())
             {
-                ConfigureResourceAmountBlock(block, 14);
+                if (block != null)
+                {
+                    ConfigureResourceAmountBlock(block, 14);
+                }
             }
 
             view.ResultConfirmButton.onClick.AddListener(ConfirmBattleResult);
