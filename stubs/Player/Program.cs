@@ -54,6 +54,8 @@ namespace ProjectMomentum.Player
                 driver.Frames(1);
             }
             World.Reset();
+            // Closing the client sends its logout; the process must not end before it goes out.
+            UnityEngine.Networking.UnityWebRequest.WaitForSent(TimeSpan.FromSeconds(2));
             Console.WriteLine("Player stopped.");
             return 0;
         }

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading;
@@ -47,6 +48,7 @@ namespace UnityEngine.Networking
         public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
 
         private static readonly HttpClient Http = new HttpClient(new SocketsHttpHandler { PooledConnectionLifetime = TimeSpan.FromMinutes(1) }) { Timeout = Timeout.InfiniteTimeSpan };
+        private static readonly HashSet<Task> Sending = new HashSet<Task>();
         private readonly Dictionary<string, string> headers = new Dictionary<string, string>();
         private readonly CancellationTokenSource cancel = new CancellationTokenSource();
         private UnityWebRequestAsyncOperation operation;
@@ -81,8 +83,20 @@ namespace UnityEngine.Networking
             if (operation != null) return operation;
             operation = new UnityWebRequestAsyncOperation();
             if (timeout > 0) cancel.CancelAfter(TimeSpan.FromSeconds(timeout));
-            _ = Task.Run(Run);
+            var task = Task.Run(Run);
+            lock (Sending) Sending.Add(task);
+            task.ContinueWith(done => { lock (Sending) Sending.Remove(done); });
             return operation;
+        }
+
+        /// <summary>For the host as it ends: lets the requests already sent finish, waiting at most the given time.</summary>
+        public static void WaitForSent(TimeSpan limit)
+        {
+            Task[] sent;
+            lock (Sending) sent = Sending.ToArray();
+            // A request that failed has finished as well.
+            try { Task.WaitAll(sent, limit); }
+            catch (AggregateException) { }
         }
 
         private async Task Run()
