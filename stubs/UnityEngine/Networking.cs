@@ -94,9 +94,7 @@ namespace UnityEngine.Networking
         {
             Task[] sent;
             lock (Sending) sent = Sending.ToArray();
-            // A request that failed has finished as well.
-            try { Task.WaitAll(sent, limit); }
-            catch (AggregateException) { }
+            Task.WaitAll(sent, limit);
         }
 
         private async Task Run()
