@@ -551,8 +551,16 @@ namespace ProjectMomentum.Client
             skillTooltipPanel = view.SkillTooltipPanel;
             skillTooltipText = view.SkillTooltipText;
             skillTooltipResources = view.SkillTooltipResources;
-            ConfigureResourceAmountBlock(unitStatsResources, 16);
-            ConfigureResourceAmountBlock(skillTooltipResources, 16);
+            if (unitStatsResources != null)
+            {
+                ConfigureResourceAmountBlock(unitStatsResources, 16);
+            }
+
+            if (skillTooltipResources != null)
+            {
+                ConfigureResourceAmountBlock(skillTooltipResources, 16);
+            }
+
             ConfigureBattleResourceTooltips();
             BuildReplayHud();
             Debug.Log("Static BattleView bound.");
