@@ -685,6 +685,7 @@ namespace ProjectMomentum.Client
                 return;
             }
 
+            EnsurePostCombatStatisticsContent();
             // Each result display takes a new request id; HideBattleResult also bumps it, so
             // statistics that load late for an older screen are dropped.
             var requestId = ++postCombatStatisticsRequestId;
